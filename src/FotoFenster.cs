@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Annotations;
+using App.Distribution;
 using Zwischenablage;
 using Zwischenablage.Foto;
 
@@ -105,7 +106,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         base.ShowInTaskbar = false;
         base.Topmost = true;
         base.Background = System.Windows.Media.Brushes.Black;
-        base.Title = Translator.Translate("");
+        base.Title = Translator.Translate("Bildschirmfoto");
         base.Left = r.X;
         base.Top = r.Y;
         base.Width = r.Width;
@@ -200,8 +201,8 @@ public sealed class CaptureOverlay : System.Windows.Window
         (double x, double y) = (0, 0);
         var bild = new Rect(x, y, screenBounds.Width, screenBounds.Height);
         o.DrawImage(screenImage, bild);
-        foreach (var form in annotations) form.Draw(o, screenImage);
-        currentAnnotation?.Draw(o, screenImage);
+        foreach (var form in annotations) form.Render(o, screenImage);
+        currentAnnotation?.Render(o, screenImage);
 
         var ps = dpiScale;
         if (selection is { } r)
@@ -255,13 +256,13 @@ public sealed class CaptureOverlay : System.Windows.Window
             (Translator.Translate("Maus ziehen"), Translator.Translate("Ausschnitt wählen")),
             (Translator.Translate("Klick"), Translator.Translate("Farbcode kopieren")),
             (Translator.Translate("Leertaste"), Translator.Translate("Seitenleiste")),
-            (Translator.Translate("Rechte Maustaste"), Translator.Translate("Farbe wählen")),
+            (Translator.Translate("Rechtsklick"), Translator.Translate("Farbe wählen")),
             (Translator.Translate("Mausrad"), Translator.Translate("Strichstärke")),
             (Translator.Translate("Pfeiltasten"), Translator.Translate("Auswahl verschieben (mit Umschalt: Größe)")),
             ("Enter", Translator.Translate("Kopieren und schließen")),
-            (Translator.Translate("S"), Translator.Translate("Speichern")),
-            (Translator.Translate("C"), Translator.Translate("Kopieren")),
-            (Translator.Translate("Z"), Translator.Translate("Rückgängig")),
+            (Translator.Translate("Strg + S"), Translator.Translate("Speichern")),
+            (Translator.Translate("Strg + C"), Translator.Translate("Kopieren")),
+            (Translator.Translate("Strg + Z"), Translator.Translate("Rückgängig")),
             ("Esc", Translator.Translate("Letzten Schritt zurück, danach abbrechen")),
         };
 
@@ -653,7 +654,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         var text = textInput.Text;
         controlLayer.Children.Remove(textInput);
         textInput = null;
-        if (!o && text.Trim().Length > 0) annotations.Add(new TextNote(new(textInputPosition.X + 2 * dpiScale, textInputPosition.Y)) { Farbe = drawColor, Groesse = fontSize, Inhalt = text });
+        if (!o && text.Trim().Length > 0) annotations.Add(new TextAnnotation(new(textInputPosition.X + 2 * dpiScale, textInputPosition.Y)) { Farbe = drawColor, Groesse = fontSize, Inhalt = text });
         System.Windows.Input.Keyboard.Focus(this);
         overlayCanvas.InvalidateVisual();
     }
@@ -761,7 +762,7 @@ public sealed class CaptureOverlay : System.Windows.Window
 
     private void SelectTool(Zwischenablage.Foto.Werkzeug? o)
     {
-        if (o is { } w && !IsToolAvailable(w)) { ShowHint(Translator.Translate("Nur in Veldelio Plus")); return; }
+        if (o is { } w && !IsToolAvailable(w)) { ShowHint(Translator.Translate("Nur in Clipstead Plus")); return; }
         if (textInput is not null) CommitTextInput(false);
         activeTool = activeTool == o ? null : o;
         foreach (var (art, knopf) in toolButtons)
@@ -895,9 +896,9 @@ public sealed class CaptureOverlay : System.Windows.Window
         var aktion = GetToolAction(o);
         var tasten = aktion is { } va ? settings.GetShortcut(va) : "";
         var an = o == activeTool;
-        var schalter = new Button { Width = 34, Height = 34, Cursor = System.Windows.Input.Cursors.Hand, Focusable = false, Margin = new Thickness(1), Background = an ? accentBrush : System.Windows.Media.Brushes.Transparent, Foreground = an ? System.Windows.Media.Brushes.White : iconBrush, Template = CreateToolButtonTemplate(), ToolTip = (MenuLabels.ToolLabels[o] + (tasten.Length > 0 ? "  (" + Settings.FormatKeyNames(tasten) + ")" : "")) + (IsToolAvailable(o) ? "" : "  · " + Translator.Translate("Nur in Veldelio Plus")) };
+        var schalter = new Button { Width = 34, Height = 34, Cursor = System.Windows.Input.Cursors.Hand, Focusable = false, Margin = new Thickness(1), Background = an ? accentBrush : System.Windows.Media.Brushes.Transparent, Foreground = an ? System.Windows.Media.Brushes.White : iconBrush, Template = CreateToolButtonTemplate(), ToolTip = (MenuLabels.ToolLabels[o] + (tasten.Length > 0 ? "  (" + Settings.FormatKeyNames(tasten) + ")" : "")) + (IsToolAvailable(o) ? "" : "  · " + Translator.Translate("Nur in Clipstead Plus")) };
         schalter.Opacity = IsToolAvailable(o) ? 1 : 0.35;   // gedimmt: nur in der Plus-Ausgabe
-        var zeichnung = ToolIcons.CreateToolIcon(o, iconBrush);
+        var zeichnung = ToolIcons.CreateIcon(o, iconBrush);
         if (zeichnung.Fill is not null) zeichnung.SetBinding(System.Windows.Shapes.Shape.FillProperty, new System.Windows.Data.Binding("Foreground") { Source = schalter });
         else zeichnung.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Foreground") { Source = schalter });
         schalter.Content = zeichnung;
@@ -919,10 +920,10 @@ public sealed class CaptureOverlay : System.Windows.Window
             schalter.ToolTip = Translator.Translate("Formen nummerieren") + (an ? "  (" + Translator.Translate("an") + ")" : "  (" + Translator.Translate("aus") + ")");
         }
         Ton();
-        if (!LicenseManager.Plus) { schalter.Opacity = 0.35; schalter.ToolTip = Translator.Translate("Formen nummerieren") + "  · " + Translator.Translate("Nur in Veldelio Plus"); }
+        if (!LicenseManager.Plus) { schalter.Opacity = 0.35; schalter.ToolTip = Translator.Translate("Formen nummerieren") + "  · " + Translator.Translate("Nur in Clipstead Plus"); }
         schalter.Click += (_, _) =>
         {
-            if (!LicenseManager.Plus) { ShowHint(Translator.Translate("Nur in Veldelio Plus")); return; }
+            if (!LicenseManager.Plus) { ShowHint(Translator.Translate("Nur in Clipstead Plus")); return; }
             settings.FormenNummerieren = !settings.FormenNummerieren;
             Ton();
             ShowHint(settings.FormenNummerieren ? Translator.Translate("Formen werden nummeriert") : Translator.Translate("Formen werden nicht nummeriert"));
@@ -1038,7 +1039,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         {
             zeichnen.PushTransform(new System.Windows.Media.TranslateTransform(-x, -y));
             zeichnen.DrawImage(screenImage, new Rect(0, 0, screenBounds.Width, screenBounds.Height));
-            foreach (var form in annotations) form.Draw(zeichnen, screenImage);
+            foreach (var form in annotations) form.Render(zeichnen, screenImage);
             zeichnen.Pop();
         }
 
@@ -1054,7 +1055,7 @@ public sealed class CaptureOverlay : System.Windows.Window
 
     private void RunTool(Zwischenablage.Foto.Werkzeug o)
     {
-        if (!IsToolAvailable(o)) { ShowHint(Translator.Translate("Nur in Veldelio Plus")); return; }
+        if (!IsToolAvailable(o)) { ShowHint(Translator.Translate("Nur in Clipstead Plus")); return; }
         switch (o)
         {
             case Zwischenablage.Foto.Werkzeug.Line:
@@ -1109,7 +1110,7 @@ public sealed class CaptureOverlay : System.Windows.Window
     /// </summary>
     private void CancelCapture()
     {
-        if (!finished && settings.MeldungAbbruch) app.ShowBalloon(Translator.Translate(""), "");
+        if (!finished && settings.MeldungAbbruch) app.ShowBalloon(Translator.Translate("Bildschirmfoto abgebrochen"), "");
         finished = true;
         base.Close();
     }

@@ -17,7 +17,7 @@ public static class Logger
     {
         Schreibe("fehler.log", $"{kurz}: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
         if (kurz != "Kuerzel")
-            CrashReporter.A(ex, kurz);
+            CrashReporter.Report(ex, kurz);
     }
 
     public static void LogMessage(string nachricht) => Schreibe("fehler.log", nachricht);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Media;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using App.Distribution;
 using ClipboardApp;
 using Zwischenablage.Foto;
 
@@ -21,7 +22,7 @@ namespace Annotations {
         
         public override void UpdatePoint(Point ende, bool shift) { EndPoint = shift ? SnapToAngle(StartPoint, ende) : ende; }
 
-        public override void Draw(DrawingContext dc, BitmapSource src) {
+        public override void Render(DrawingContext dc, BitmapSource src) {
             //im Marker-Modus:
             if (Marker) {
                 var marker = CreatePen(0.35);
@@ -69,9 +70,9 @@ namespace Annotations {
         private BitmapSource? cachedImage = null; private Rect? cachedRect = null; //Zwischenspeicher für den bearbeiteten Bildbereich.
         public override void UpdatePoint(Point ende, bool shift) { EndPoint = ende; cachedImage = null; }
 
-        public Rect GetBounds(bool dummy = false) { return GetBounds(StartPoint, EndPoint, dummy); }
+        public Rect GetBounds(bool dummy = false) { return GetBoundingRect(StartPoint, EndPoint, dummy); }
 
-        public override void Draw(DrawingContext dc, BitmapSource src) {
+        public override void Render(DrawingContext dc, BitmapSource src) {
             //Bildbereich für die aktuelle Rahmen-Geometrie:
             Rect r = GetBounds(false);
             switch (Form) {

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Input;
 using System.Windows.Media;
+using Zwischenablage.Daten;
 
 namespace ClipboardApp;
 
@@ -186,7 +187,7 @@ public string Dateimuster
 {
     get
     {
-        return Get("muster", Translator.Translate("") + "_%F_%H-%M-%S");
+        return Get("muster", Translator.Translate("Bildschirmfoto") + "_%F_%H-%M-%S");
     }
     set
     {
@@ -650,7 +651,7 @@ public string FormatFileName(DateTime time)
     {
         return text2;
     }
-    return Translator.Translate("");
+    return Translator.Translate("Bildschirmfoto");
 }
 
 public static (Key Taste, ModifierKeys Steuerung)? ParseHotkey(string text)

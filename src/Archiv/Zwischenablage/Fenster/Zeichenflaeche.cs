@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using ClipboardApp;
 using Zwischenablage.Daten;
 
 namespace App.Distribution;
@@ -44,7 +45,7 @@ public sealed class ClipboardMonitor : IDisposable
     private uint _belegung;
 
     /// <summary>Liefert die Datenbank, oder null, solange keine offen ist.</summary>
-    public Func<ClipboardDatabase?> Tresor { get; init; } = () => null;
+    public Func<EncryptedHistoryDb?> Tresor { get; init; } = () => null;
 
     /// <summary>Meldet einen abgelegten Eintrag mit seiner Nummer und dem Hinweis der Datenbank.</summary>
     public event Action<long, bool>? Gespeichert;
@@ -128,7 +129,7 @@ public sealed class ClipboardMonitor : IDisposable
 
     /// <summary>Erfasst den aktuellen Inhalt der Zwischenablage, mit einigen Versuchen, solange sie belegt ist.</summary>
     private void Erfassen() {
-        ClipboardDatabase? spur = Tresor();
+        EncryptedHistoryDb? spur = Tresor();
         if (spur == null || !spur.Offen) {
             if (HistoryStore.Voll) {
                 return;
@@ -161,7 +162,7 @@ public sealed class ClipboardMonitor : IDisposable
         }
         // Dateilisten haben Vorrang.
         if (o.GetDataPresent(DataFormats.FileDrop) && o.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } dateien) {
-            Landen(new ClipboardContent { Dateien = dateien }, ContentKind.Files, quelle, null, seit);
+            Landen(new ClipboardPayload { Dateien = dateien }, ClipboardContentKind.Files, quelle, null, seit);
             return;
         }
         // Das PNG-Format hat Vorrang vor der Bitmap.
@@ -181,10 +182,10 @@ public sealed class ClipboardMonitor : IDisposable
         if (png != null || bild != null) {
             bild?.Freeze();
             byte[]? pngBytes = png?.ToArray();
-            Landen(null, ContentKind.Image, quelle, () => {
+            Landen(null, ClipboardContentKind.Image, quelle, () => {
                 BitmapSource z = bild ?? ImageUtilities.DecodeImage(pngBytes!)!;
                 byte[] rohdaten = pngBytes ?? ImageUtilities.EncodePng(z);
-                return (new ClipboardContent { Png = rohdaten, Text = text }, ImageUtilities.CreateThumbnail(z, 160), z.PixelWidth, z.PixelHeight);
+                return (new ClipboardPayload { Png = rohdaten, Text = text }, ImageUtilities.CreateThumbnail(z, 160), z.PixelWidth, z.PixelHeight);
             }, seit);
             return;
         }
@@ -193,11 +194,11 @@ public sealed class ClipboardMonitor : IDisposable
         }
         string? html = o.GetDataPresent(DataFormats.Html) ? o.GetData(DataFormats.Html) as string : null;
         string? rtf = o.GetDataPresent(DataFormats.Rtf) ? o.GetData(DataFormats.Rtf) as string : null;
-        Landen(new ClipboardContent { Text = text, Html = html, Rtf = rtf }, ContentKind.Text, quelle, null, seit);
+        Landen(new ClipboardPayload { Text = text, Html = html, Rtf = rtf }, ClipboardContentKind.Text, quelle, null, seit);
     }
 
     /// <summary>Legt einen erfassten Inhalt im Hintergrund ab, die Bildarbeit laeuft dort mit. Die Meldung kommt auf dem aufrufenden Thread.</summary>
-    private void Landen(ClipboardContent? inhalt, ContentKind art, string quelle, Func<(ClipboardContent, byte[], int, int)>? bildArbeit, DateTime seit) {
+    private void Landen(ClipboardPayload? inhalt, ClipboardContentKind art, string quelle, Func<(ClipboardPayload, byte[], int, int)>? bildArbeit, DateTime seit) {
         Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
         Task.Run(() => {
             try {
@@ -205,14 +206,14 @@ public sealed class ClipboardMonitor : IDisposable
                 int breite = 0;
                 int hoehe = 0;
                 if (bildArbeit != null) {
-                    (ClipboardContent z, byte[] rahmen, int b, int h) = bildArbeit();
+                    (ClipboardPayload z, byte[] rahmen, int b, int h) = bildArbeit();
                     inhalt = z;
                     miniaturBytes = rahmen;
                     breite = b;
                     hoehe = h;
                 }
                 // Ohne offene Datenbank in den Vorrat.
-                ClipboardDatabase? spur = Tresor();
+                EncryptedHistoryDb? spur = Tresor();
                 if (spur == null || !spur.Offen) {
                     HistoryStore.Add(new HistoryStore.HistoryEntry(inhalt!, art, quelle, miniaturBytes, breite, hoehe, seit));
                     return;
@@ -226,7 +227,7 @@ public sealed class ClipboardMonitor : IDisposable
     }
 
     /// <summary>Legt einen Inhalt in die Zwischenablage. vormerken legt nur Text ab; mit nachbeugen wird die eigene Belegung nicht gemerkt und danach wieder erfasst.</summary>
-    public void WriteToClipboard(ClipboardContent o, bool vormerken, bool nachbeugen = false) {
+    public void WriteToClipboard(ClipboardPayload o, bool vormerken, bool nachbeugen = false) {
         // Text, bei vormerken auch die Pfade als Text.
         List<(uint, byte[])> fassungen = [];
         string? anzeige = o.Text ?? (vormerken && o.Dateien != null ? string.Join(Environment.NewLine, o.Dateien) : null);
@@ -335,7 +336,7 @@ public sealed class ClipboardMonitor : IDisposable
     }
 
     /// <summary>Baut ein Datenobjekt zum Ziehen. Ein Bild wird zusaetzlich als Datei im Ziehordner abgelegt.</summary>
-    public static DataObject CreateDataObject(ClipboardContent o) {
+    public static DataObject CreateDataObject(ClipboardPayload o) {
         DataObject daten = new();
         if (o.Png != null) {
             DeleteOldDragFiles(TimeSpan.FromMinutes(10));

@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Annotations;
+using ClipboardApp;
 using Zwischenablage.Foto;
 using Path = System.Windows.Shapes.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
@@ -29,7 +30,7 @@ namespace App.Distribution;
 public sealed class CaptureWindow : Window
 {
     private readonly Zwischenablage.App app;
-    private readonly CaptureOptions options;
+    private readonly Settings options;
     private readonly BitmapSource screenshot;
     private readonly Int32Rect bounds;
 
@@ -95,7 +96,7 @@ public sealed class CaptureWindow : Window
     private static readonly Brush panelBrush = Frozen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xf2, 0x1a, 0x1e, 0x26)));
     private static readonly Brush separatorBrush = Frozen(new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x2e, 0x34, 0x40)));
 
-    public CaptureWindow(Zwischenablage.App app, CaptureOptions options, BitmapSource screenshot, Int32Rect bounds, Stopwatch uhr)
+    public CaptureWindow(Zwischenablage.App app, Settings options, BitmapSource screenshot, Int32Rect bounds, Stopwatch uhr)
     {
         this.app = app;
         this.options = options;
@@ -103,7 +104,7 @@ public sealed class CaptureWindow : Window
         this.bounds = bounds;
         stopwatch = uhr;
 
-        System.Windows.Media.Color? color = CaptureOptions.A(options.Zeichenfarbe);
+        System.Windows.Media.Color? color = Settings.ParseColor(options.Zeichenfarbe);
         drawColor = color.HasValue ? color.GetValueOrDefault() : Colors.Red;
         strokeWidth = options.Staerke;
         textSize = options.Schriftgroesse;
@@ -111,11 +112,11 @@ public sealed class CaptureWindow : Window
         pixelSize = options.PixelGroesse;
         cornerRadius = options.Eckenradius;
         markerSize = options.MarkerGroesse;
-        palette = options.A();
-        color = CaptureOptions.A(options.UiFarbe);
+        palette = options.GetPalette();
+        color = Settings.ParseColor(options.UiFarbe);
         accentBrush = new SolidColorBrush(color.HasValue ? color.GetValueOrDefault() : System.Windows.Media.Color.FromRgb((byte)0x74, (byte)0x00, (byte)0x96));
         accentBrush.Freeze();
-        color = CaptureOptions.A(options.KontrastFarbe);
+        color = Settings.ParseColor(options.KontrastFarbe);
         contrastBrush = new SolidColorBrush(color.HasValue ? color.GetValueOrDefault() : System.Windows.Media.Color.FromRgb((byte)0x27, (byte)0x00, (byte)0x32));
         contrastBrush.Freeze();
         dimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)options.Deckkraft, (byte)0, (byte)0, (byte)0));
@@ -123,7 +124,7 @@ public sealed class CaptureWindow : Window
 
         foreach (Zwischenablage.Foto.Aktion action in Enum.GetValues(typeof(Zwischenablage.Foto.Aktion)))
         {
-            (Key, ModifierKeys)? keys = CaptureOptions.a(options.A(action));
+            (Key, ModifierKeys)? keys = Settings.ParseHotkey(options.GetShortcut(action));
             if (keys.HasValue) shortcuts[keys.GetValueOrDefault()] = action;
         }
 
@@ -224,10 +225,10 @@ public sealed class CaptureWindow : Window
 
     private bool IsDrawingTool(Zwischenablage.Foto.Werkzeug? tool)
     {
-        if (tool is Zwischenablage.Foto.Werkzeug.Pencil or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.Brush or
-            Zwischenablage.Foto.Werkzeug.Fill or Zwischenablage.Foto.Werkzeug.LineTool or Zwischenablage.Foto.Werkzeug.RectangleTool or
-            Zwischenablage.Foto.Werkzeug.EllipseTool or Zwischenablage.Foto.Werkzeug.RotateTool or Zwischenablage.Foto.Werkzeug.Stamp or
-            Zwischenablage.Foto.Werkzeug.NumberTool or Zwischenablage.Foto.Werkzeug.ZoomTool)
+        if (tool is Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or
+            Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or
+            Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextTool or
+            Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate)
             return true;
 
         return false;
@@ -384,7 +385,7 @@ public sealed class CaptureWindow : Window
         dc.DrawRoundedRectangle(null, new Pen(accentBrush, 2 * scale), box, 8 * scale, 8 * scale);
 
         System.Windows.Media.Color pixelColor = GetPixelColor(pixelX, pixelY);
-        FormattedText info = CreateText($"{pixelX + bounds.X}, {pixelY + bounds.Y}   {CaptureOptions.A(pixelColor)}", 11 * scale, Brushes.White, false);
+        FormattedText info = CreateText($"{pixelX + bounds.X}, {pixelY + bounds.Y}   {Settings.ToHex(pixelColor)}", 11 * scale, Brushes.White, false);
         var infoBox = new Rect(box.X, box.Bottom + 4 * scale, boxSize, info.Height + 6 * scale);
 
         dc.DrawRoundedRectangle(contrastBrush, null, infoBox, 4 * scale, 4 * scale);
@@ -458,7 +459,7 @@ public sealed class CaptureWindow : Window
 
         if (e.ClickCount == 2 && selection is { } current && current.Contains(position) && currentTool == null && options.DoppelklickKopiert)
         {
-            RunCommand(Zwischenablage.Foto.Werkzeug.Marker);
+            RunCommand(Zwischenablage.Foto.Werkzeug.LineThick);
             return;
         }
 
@@ -469,7 +470,7 @@ public sealed class CaptureWindow : Window
             if (activeHandle >= 0) { dragMode = DragMode.Resizing; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
             if (IsDrawingTool(currentTool)) { StartAnnotation(position); return; }
 
-            if (rect.Contains(position) || currentTool == Zwischenablage.Foto.Werkzeug.ArrowTool) { dragMode = DragMode.Moving; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
+            if (rect.Contains(position) || currentTool == Zwischenablage.Foto.Werkzeug.EraserThick) { dragMode = DragMode.Moving; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
             if (annotations.Count > 0) return;
         }
 
@@ -485,21 +486,21 @@ public sealed class CaptureWindow : Window
     {
         redoStack.Clear();
 
-        if (currentTool == Zwischenablage.Foto.Werkzeug.Stamp) { StartTextInput(position); return; }
+        if (currentTool == Zwischenablage.Foto.Werkzeug.TextTool) { StartTextInput(position); return; }
 
         dragMode = DragMode.Drawing;
         currentAnnotation = currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pencil => new FreehandStroke(position) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.Eraser => new ArrowShape(position) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.Brush => new ArrowShape(position) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
-            Zwischenablage.Foto.Werkzeug.EllipseTool => new ArrowShape(position) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
-            Zwischenablage.Foto.Werkzeug.Fill => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Rectangle, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.LineTool => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.RoundedRectangle, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.RectangleTool => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Ellipse },
-            Zwischenablage.Foto.Werkzeug.RotateTool => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.Triangle, Block = Math.Max(3, pixelSize * 5) },
-            Zwischenablage.Foto.Werkzeug.ZoomTool => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.Line },
-            Zwischenablage.Foto.Werkzeug.NumberTool => new NumberMarker(position) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = options.ZaehlerRand },
+            Zwischenablage.Foto.Werkzeug.Pen => new FreehandStroke(position) { Farbe = drawColor, Staerke = strokeWidth },
+            Zwischenablage.Foto.Werkzeug.PenThick => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth },
+            Zwischenablage.Foto.Werkzeug.Marker => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
+            Zwischenablage.Foto.Werkzeug.Eraser => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
+            Zwischenablage.Foto.Werkzeug.MarkerThick => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Freehand, Radius = cornerRadius * 2 },
+            Zwischenablage.Foto.Werkzeug.Brush => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.FreehandFilled, Radius = cornerRadius * 2 },
+            Zwischenablage.Foto.Werkzeug.BrushThick => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Square },
+            Zwischenablage.Foto.Werkzeug.EllipseThick => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.SquareFilled, Block = Math.Max(3, pixelSize * 5) },
+            Zwischenablage.Foto.Werkzeug.Pixelate => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.Circle },
+            Zwischenablage.Foto.Werkzeug.TextToolThick => new NumberMarker(position) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = options.ZaehlerRand },
             _ => null,
         };
 
@@ -568,12 +569,12 @@ public sealed class CaptureWindow : Window
 
         if (finishedMode == DragMode.Drawing && currentAnnotation is not null)
         {
-            bool tooSmall = currentAnnotation is ShapeAnnotation small && (small.A(false).Width < 2 || small.A(false).Height < 2);
+            bool tooSmall = currentAnnotation is ShapeAnnotation small && (small.GetBounds(false).Width < 2 || small.GetBounds(false).Height < 2);
 
             if (!tooSmall)
             {
                 if (currentAnnotation is ShapeAnnotation shape
-                    && shape.Form is Zwischenablage.Foto.Form.Rectangle or Zwischenablage.Foto.Form.RoundedRectangle or Zwischenablage.Foto.Form.Ellipse
+                    && shape.Form is Zwischenablage.Foto.Form.Freehand or Zwischenablage.Foto.Form.FreehandFilled or Zwischenablage.Foto.Form.Square
                     && options.FormenNummerieren)
                     shape.Nummer = NextNumber();
 
@@ -591,16 +592,16 @@ public sealed class CaptureWindow : Window
 
                 if (options.KlickKopiertFarbe && annotations.Count == 0 && License.Plus)
                 {
-                    string hex = CaptureOptions.A(GetPixelColor((int)dragStart.X, (int)dragStart.Y));
+                    string hex = Settings.ToHex(GetPixelColor((int)dragStart.X, (int)dragStart.Y));
                     finished = true;
                     Close();
-                    app.CopyColor(hex, options);
+                    app.CopyColorText(hex, options);
                     return;
                 }
             }
         }
 
-        if (finishedMode == DragMode.Selecting && selection is { } picked && picked.Width >= 3 && picked.Height >= 3 && currentTool == null && License.Plus) currentTool = Zwischenablage.Foto.Werkzeug.Fill;
+        if (finishedMode == DragMode.Selecting && selection is { } picked && picked.Width >= 3 && picked.Height >= 3 && currentTool == null && License.Plus) currentTool = Zwischenablage.Foto.Werkzeug.MarkerThick;
 
         BuildToolbar();
         canvasView.Cursor = GetCursor(mousePosition);
@@ -648,35 +649,35 @@ public sealed class CaptureWindow : Window
 
         switch (currentTool)
         {
-            case Zwischenablage.Foto.Werkzeug.Stamp:
+            case Zwischenablage.Foto.Werkzeug.TextTool:
                 textSize = Math.Clamp(textSize + step * 2, 6, 200);
                 message = Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize });
 
                 if (textInput != null) textInput.FontSize = textSize / dpiScale;
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.EllipseTool:
+            case Zwischenablage.Foto.Werkzeug.Eraser:
                 markerSize = Math.Clamp(markerSize + step, 1, 100);
                 message = Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.NumberTool:
+            case Zwischenablage.Foto.Werkzeug.TextToolThick:
                 counterSize = Math.Clamp(counterSize + step, 1, 20);
                 message = Localizer.TranslateFormat("Größe {0}", new object[] { counterSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.RotateTool:
+            case Zwischenablage.Foto.Werkzeug.EllipseThick:
                 pixelSize = Math.Clamp(pixelSize + step, 1, 50);
                 message = Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.LineTool:
+            case Zwischenablage.Foto.Werkzeug.Brush:
                 cornerRadius = Math.Clamp(cornerRadius + step, 0, 50);
                 message = Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Magnifier:
-            case Zwischenablage.Foto.Werkzeug.Highlighter:
+            case Zwischenablage.Foto.Werkzeug.Arrow:
+            case Zwischenablage.Foto.Werkzeug.ArrowThick:
             default:
                 strokeWidth = Math.Clamp(strokeWidth + step, 1, 100);
                 message = Localizer.TranslateFormat("Strichstärke {0}", new object[] { strokeWidth });
@@ -780,9 +781,9 @@ public sealed class CaptureWindow : Window
             };
 
         if (IsDrawingTool(currentTool))
-            return currentTool == Zwischenablage.Foto.Werkzeug.Stamp ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
+            return currentTool == Zwischenablage.Foto.Werkzeug.TextTool ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
 
-        return rect.Contains(point) || currentTool == Zwischenablage.Foto.Werkzeug.ArrowTool ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Cross;
+        return rect.Contains(point) || currentTool == Zwischenablage.Foto.Werkzeug.EraserThick ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Cross;
     }
 
     // ---------------------------------------------------------------- Text hinschreiben
@@ -841,7 +842,7 @@ public sealed class CaptureWindow : Window
         {
             if (key == Key.Escape) { CommitTextInput(true); e.Handled = true; return; }
 
-            if (shortcuts.TryGetValue((key, modifiers), out Zwischenablage.Foto.Aktion pending) && pending == Zwischenablage.Foto.Aktion.Sepia)
+            if (shortcuts.TryGetValue((key, modifiers), out Zwischenablage.Foto.Aktion pending) && pending == Zwischenablage.Foto.Aktion.Group)
             {
                 CommitTextInput(false);
                 e.Handled = true;
@@ -876,7 +877,7 @@ public sealed class CaptureWindow : Window
 
             if (annotations.Count > 0)
             {
-                RunCommand(Zwischenablage.Foto.Werkzeug.TextTool);
+                RunCommand(Zwischenablage.Foto.Werkzeug.Line);
                 ShowToast(Localizer.Translate("Letzter Schritt entfernt"));
                 return;
             }
@@ -896,45 +897,45 @@ public sealed class CaptureWindow : Window
     {
         switch (action)
         {
-            case Zwischenablage.Foto.Aktion.Undo: SelectTool(Zwischenablage.Foto.Werkzeug.Pencil); break;
-            case Zwischenablage.Foto.Aktion.Redo: SelectTool(Zwischenablage.Foto.Werkzeug.Eraser); break;
-            case Zwischenablage.Foto.Aktion.Copy: SelectTool(Zwischenablage.Foto.Werkzeug.Brush); break;
-            case Zwischenablage.Foto.Aktion.Cut: SelectTool(Zwischenablage.Foto.Werkzeug.Fill); break;
-            case Zwischenablage.Foto.Aktion.Paste: SelectTool(Zwischenablage.Foto.Werkzeug.LineTool); break;
-            case Zwischenablage.Foto.Aktion.Delete: SelectTool(Zwischenablage.Foto.Werkzeug.RectangleTool); break;
-            case Zwischenablage.Foto.Aktion.Rotate: SelectTool(Zwischenablage.Foto.Werkzeug.EllipseTool); break;
-            case Zwischenablage.Foto.Aktion.RotateBack: SelectTool(Zwischenablage.Foto.Werkzeug.Stamp); break;
-            case Zwischenablage.Foto.Aktion.FlipHorizontal: SelectTool(Zwischenablage.Foto.Werkzeug.RotateTool); break;
-            case Zwischenablage.Foto.Aktion.FlipVertical: SelectTool(Zwischenablage.Foto.Werkzeug.NumberTool); break;
-            case Zwischenablage.Foto.Aktion.Crop: SelectTool(Zwischenablage.Foto.Werkzeug.ZoomTool); break;
-            case Zwischenablage.Foto.Aktion.CropReset: SelectTool(Zwischenablage.Foto.Werkzeug.ArrowTool); break;
-            case Zwischenablage.Foto.Aktion.ZoomIn: RunCommand(Zwischenablage.Foto.Werkzeug.TextTool); break;
-            case Zwischenablage.Foto.Aktion.ZoomOut: RunCommand(Zwischenablage.Foto.Werkzeug.Magnifier); break;
-            case Zwischenablage.Foto.Aktion.ZoomFit: RunCommand(Zwischenablage.Foto.Werkzeug.Marker); break;
-            case Zwischenablage.Foto.Aktion.ZoomActual: RunCommand(Zwischenablage.Foto.Werkzeug.BlurTool); break;
-            case Zwischenablage.Foto.Aktion.Brighten:
-            case Zwischenablage.Foto.Aktion.Grayscale: Cancel(); break;
-            case Zwischenablage.Foto.Aktion.Darken: RunCommand(Zwischenablage.Foto.Werkzeug.CropTool); break;
-            case Zwischenablage.Foto.Aktion.Contrast: RunCommand(Zwischenablage.Foto.Werkzeug.Highlighter); break;
-            case Zwischenablage.Foto.Aktion.Saturate: ChangeSize(1); break;
-            case Zwischenablage.Foto.Aktion.Sharpen: ChangeSize(-1); break;
-            case Zwischenablage.Foto.Aktion.Blur: RunCommand(Zwischenablage.Foto.Werkzeug.MeasureTool); break;
-            case Zwischenablage.Foto.Aktion.Sepia: SelectTool(null); break;
-            case Zwischenablage.Foto.Aktion.Invert: selection = new Rect(0, 0, bounds.Width, bounds.Height); BuildToolbar(); break;
-            case Zwischenablage.Foto.Aktion.Pixelate: ToggleSidebar(); break;
-            case Zwischenablage.Foto.Aktion.Resize: drawColor = GetPixelColor((int)mousePosition.X, (int)mousePosition.Y); ShowToast(Localizer.TranslateFormat("Farbe {0}", new object[] { CaptureOptions.A(drawColor) })); BuildSidebar(); break;
-            case Zwischenablage.Foto.Aktion.Scale: NudgeSelection(0, -1, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Save: NudgeSelection(0, 1, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Export: NudgeSelection(-1, 0, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Print: NudgeSelection(1, 0, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Share: NudgeSelection(0, -1, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Open: NudgeSelection(0, 0, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Close: NudgeSelection(-1, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.Select: NudgeSelection(0, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.SelectAll: NudgeSelection(0, -1, 0, 2); break;
-            case Zwischenablage.Foto.Aktion.Move: NudgeSelection(0, 1, 0, -2); break;
-            case Zwischenablage.Foto.Aktion.Pan: NudgeSelection(1, 0, -2, 0); break;
-            case Zwischenablage.Foto.Aktion.Reset: NudgeSelection(-1, 0, 2, 0); break;
+            case Zwischenablage.Foto.Aktion.Undo: SelectTool(Zwischenablage.Foto.Werkzeug.Pen); break;
+            case Zwischenablage.Foto.Aktion.Redo: SelectTool(Zwischenablage.Foto.Werkzeug.PenThick); break;
+            case Zwischenablage.Foto.Aktion.Copy: SelectTool(Zwischenablage.Foto.Werkzeug.Marker); break;
+            case Zwischenablage.Foto.Aktion.Cut: SelectTool(Zwischenablage.Foto.Werkzeug.MarkerThick); break;
+            case Zwischenablage.Foto.Aktion.Paste: SelectTool(Zwischenablage.Foto.Werkzeug.Brush); break;
+            case Zwischenablage.Foto.Aktion.Delete: SelectTool(Zwischenablage.Foto.Werkzeug.BrushThick); break;
+            case Zwischenablage.Foto.Aktion.Rotate: SelectTool(Zwischenablage.Foto.Werkzeug.Eraser); break;
+            case Zwischenablage.Foto.Aktion.RotateBack: SelectTool(Zwischenablage.Foto.Werkzeug.TextTool); break;
+            case Zwischenablage.Foto.Aktion.FlipHorizontal: SelectTool(Zwischenablage.Foto.Werkzeug.EllipseThick); break;
+            case Zwischenablage.Foto.Aktion.FlipVertical: SelectTool(Zwischenablage.Foto.Werkzeug.TextToolThick); break;
+            case Zwischenablage.Foto.Aktion.Crop: SelectTool(Zwischenablage.Foto.Werkzeug.Pixelate); break;
+            case Zwischenablage.Foto.Aktion.Resize: SelectTool(Zwischenablage.Foto.Werkzeug.EraserThick); break;
+            case Zwischenablage.Foto.Aktion.Zoom: RunCommand(Zwischenablage.Foto.Werkzeug.Line); break;
+            case Zwischenablage.Foto.Aktion.ZoomReset: RunCommand(Zwischenablage.Foto.Werkzeug.Arrow); break;
+            case Zwischenablage.Foto.Aktion.Save: RunCommand(Zwischenablage.Foto.Werkzeug.LineThick); break;
+            case Zwischenablage.Foto.Aktion.SaveAs: RunCommand(Zwischenablage.Foto.Werkzeug.Rectangle); break;
+            case Zwischenablage.Foto.Aktion.Open:
+            case Zwischenablage.Foto.Aktion.Deselect: Cancel(); break;
+            case Zwischenablage.Foto.Aktion.Print: RunCommand(Zwischenablage.Foto.Werkzeug.Ellipse); break;
+            case Zwischenablage.Foto.Aktion.Export: RunCommand(Zwischenablage.Foto.Werkzeug.ArrowThick); break;
+            case Zwischenablage.Foto.Aktion.Share: ChangeSize(1); break;
+            case Zwischenablage.Foto.Aktion.Select: ChangeSize(-1); break;
+            case Zwischenablage.Foto.Aktion.SelectAll: RunCommand(Zwischenablage.Foto.Werkzeug.PixelateThick); break;
+            case Zwischenablage.Foto.Aktion.Group: SelectTool(null); break;
+            case Zwischenablage.Foto.Aktion.Ungroup: selection = new Rect(0, 0, bounds.Width, bounds.Height); BuildToolbar(); break;
+            case Zwischenablage.Foto.Aktion.Front: ToggleSidebar(); break;
+            case Zwischenablage.Foto.Aktion.Back: drawColor = GetPixelColor((int)mousePosition.X, (int)mousePosition.Y); ShowToast(Localizer.TranslateFormat("Farbe {0}", new object[] { Settings.ToHex(drawColor) })); BuildSidebar(); break;
+            case Zwischenablage.Foto.Aktion.Lock: NudgeSelection(0, -1, 0, 0); break;
+            case Zwischenablage.Foto.Aktion.Unlock: NudgeSelection(0, 1, 0, 0); break;
+            case Zwischenablage.Foto.Aktion.Duplicate: NudgeSelection(-1, 0, 0, 0); break;
+            case Zwischenablage.Foto.Aktion.Align: NudgeSelection(1, 0, 0, 0); break;
+            case Zwischenablage.Foto.Aktion.Invert: NudgeSelection(0, -1, 0, 1); break;
+            case Zwischenablage.Foto.Aktion.Grayscale: NudgeSelection(0, 0, 0, 1); break;
+            case Zwischenablage.Foto.Aktion.Sepia: NudgeSelection(-1, 0, 1, 0); break;
+            case Zwischenablage.Foto.Aktion.Brighten: NudgeSelection(0, 0, 1, 0); break;
+            case Zwischenablage.Foto.Aktion.Darken: NudgeSelection(0, -1, 0, 2); break;
+            case Zwischenablage.Foto.Aktion.Sharpen: NudgeSelection(0, 1, 0, -2); break;
+            case Zwischenablage.Foto.Aktion.Blur: NudgeSelection(1, 0, -2, 0); break;
+            case Zwischenablage.Foto.Aktion.Clear: NudgeSelection(-1, 0, 2, 0); break;
         }
 
         canvasView.InvalidateVisual();
@@ -972,7 +973,7 @@ public sealed class CaptureWindow : Window
 
         canvasView.Cursor = GetCursor(mousePosition);
 
-        if (currentTool != null) ShowToast(ToolLabels.A[currentTool.Value]);
+        if (currentTool != null) ShowToast(MenuLabels.ToolLabels[currentTool.Value]);
         BuildSidebar();
     }
 
@@ -986,9 +987,9 @@ public sealed class CaptureWindow : Window
     {
         return tool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pencil or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.EllipseTool or Zwischenablage.Foto.Werkzeug.Stamp => 0,
-            Zwischenablage.Foto.Werkzeug.Fill or Zwischenablage.Foto.Werkzeug.LineTool or Zwischenablage.Foto.Werkzeug.RectangleTool or Zwischenablage.Foto.Werkzeug.RotateTool or Zwischenablage.Foto.Werkzeug.NumberTool or Zwischenablage.Foto.Werkzeug.ZoomTool => 1,
-            Zwischenablage.Foto.Werkzeug.ArrowTool or Zwischenablage.Foto.Werkzeug.TextTool or Zwischenablage.Foto.Werkzeug.Magnifier or Zwischenablage.Foto.Werkzeug.Pointer or Zwischenablage.Foto.Werkzeug.Hand => 2,
+            Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.TextTool => 0,
+            Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate => 1,
+            Zwischenablage.Foto.Werkzeug.EraserThick or Zwischenablage.Foto.Werkzeug.Line or Zwischenablage.Foto.Werkzeug.Arrow or Zwischenablage.Foto.Werkzeug.BlurTool or Zwischenablage.Foto.Werkzeug.BlurToolThick => 2,
             _ => 3,
         };
     }
@@ -1138,7 +1139,7 @@ public sealed class CaptureWindow : Window
     private Button CreateToolButton(Zwischenablage.Foto.Werkzeug tool)
     {
         Zwischenablage.Foto.Aktion? action = GetAction(tool);
-        string shortcut = action.HasValue ? options.A(action.Value) : "";
+        string shortcut = action.HasValue ? options.GetShortcut(action.Value) : "";
         bool active = tool == currentTool;
 
         Button button = new Button
@@ -1148,7 +1149,7 @@ public sealed class CaptureWindow : Window
             Background = active ? accentBrush : Brushes.Transparent,
             Foreground = active ? Brushes.White : iconBrush,
             Template = CreateToolButtonTemplate(),
-            ToolTip = ToolLabels.A[tool] + (shortcut.Length > 0 ? "  (" + CaptureOptions.B(shortcut) + ")" : "") + (IsToolAvailable(tool) ? "" : "  · " + Localizer.Translate("Nur in Clipstead Plus")),
+            ToolTip = MenuLabels.ToolLabels[tool] + (shortcut.Length > 0 ? "  (" + Settings.FormatKeyNames(shortcut) + ")" : "") + (IsToolAvailable(tool) ? "" : "  · " + Localizer.Translate("Nur in Clipstead Plus")),
             Opacity = IsToolAvailable(tool) ? 1 : 0.35,
         };
 
@@ -1160,7 +1161,7 @@ public sealed class CaptureWindow : Window
         button.Content = icon;
         button.Click += delegate
         {
-            if (IsDrawingTool(tool) || tool == Zwischenablage.Foto.Werkzeug.ArrowTool)
+            if (IsDrawingTool(tool) || tool == Zwischenablage.Foto.Werkzeug.EraserThick)
                 SelectTool(tool);
             else
                 RunCommand(tool);
@@ -1219,28 +1220,28 @@ public sealed class CaptureWindow : Window
     {
         return tool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pencil => Zwischenablage.Foto.Aktion.Undo,
-            Zwischenablage.Foto.Werkzeug.Eraser => Zwischenablage.Foto.Aktion.Redo,
-            Zwischenablage.Foto.Werkzeug.Brush => Zwischenablage.Foto.Aktion.Copy,
-            Zwischenablage.Foto.Werkzeug.Fill => Zwischenablage.Foto.Aktion.Cut,
-            Zwischenablage.Foto.Werkzeug.LineTool => Zwischenablage.Foto.Aktion.Paste,
-            Zwischenablage.Foto.Werkzeug.RectangleTool => Zwischenablage.Foto.Aktion.Delete,
-            Zwischenablage.Foto.Werkzeug.EllipseTool => Zwischenablage.Foto.Aktion.Rotate,
-            Zwischenablage.Foto.Werkzeug.ArrowTool => Zwischenablage.Foto.Aktion.CropReset,
-            Zwischenablage.Foto.Werkzeug.TextTool => Zwischenablage.Foto.Aktion.ZoomIn,
-            Zwischenablage.Foto.Werkzeug.Marker => Zwischenablage.Foto.Aktion.ZoomFit,
-            Zwischenablage.Foto.Werkzeug.BlurTool => Zwischenablage.Foto.Aktion.ZoomActual,
-            Zwischenablage.Foto.Werkzeug.PixelateTool => Zwischenablage.Foto.Aktion.Brighten,
-            Zwischenablage.Foto.Werkzeug.CropTool => Zwischenablage.Foto.Aktion.Darken,
-            Zwischenablage.Foto.Werkzeug.RotateTool => Zwischenablage.Foto.Aktion.FlipHorizontal,
-            Zwischenablage.Foto.Werkzeug.Magnifier => Zwischenablage.Foto.Aktion.ZoomOut,
-            Zwischenablage.Foto.Werkzeug.Highlighter => Zwischenablage.Foto.Aktion.Contrast,
-            Zwischenablage.Foto.Werkzeug.Stamp => Zwischenablage.Foto.Aktion.RotateBack,
-            Zwischenablage.Foto.Werkzeug.NumberTool => Zwischenablage.Foto.Aktion.FlipVertical,
-            Zwischenablage.Foto.Werkzeug.Pointer => Zwischenablage.Foto.Aktion.Saturate,
-            Zwischenablage.Foto.Werkzeug.Hand => Zwischenablage.Foto.Aktion.Sharpen,
-            Zwischenablage.Foto.Werkzeug.ZoomTool => Zwischenablage.Foto.Aktion.Crop,
-            Zwischenablage.Foto.Werkzeug.MeasureTool => Zwischenablage.Foto.Aktion.Blur,
+            Zwischenablage.Foto.Werkzeug.Pen => Zwischenablage.Foto.Aktion.Undo,
+            Zwischenablage.Foto.Werkzeug.PenThick => Zwischenablage.Foto.Aktion.Redo,
+            Zwischenablage.Foto.Werkzeug.Marker => Zwischenablage.Foto.Aktion.Copy,
+            Zwischenablage.Foto.Werkzeug.MarkerThick => Zwischenablage.Foto.Aktion.Cut,
+            Zwischenablage.Foto.Werkzeug.Brush => Zwischenablage.Foto.Aktion.Paste,
+            Zwischenablage.Foto.Werkzeug.BrushThick => Zwischenablage.Foto.Aktion.Delete,
+            Zwischenablage.Foto.Werkzeug.Eraser => Zwischenablage.Foto.Aktion.Rotate,
+            Zwischenablage.Foto.Werkzeug.EraserThick => Zwischenablage.Foto.Aktion.Resize,
+            Zwischenablage.Foto.Werkzeug.Line => Zwischenablage.Foto.Aktion.Zoom,
+            Zwischenablage.Foto.Werkzeug.LineThick => Zwischenablage.Foto.Aktion.Save,
+            Zwischenablage.Foto.Werkzeug.Rectangle => Zwischenablage.Foto.Aktion.SaveAs,
+            Zwischenablage.Foto.Werkzeug.RectangleThick => Zwischenablage.Foto.Aktion.Open,
+            Zwischenablage.Foto.Werkzeug.Ellipse => Zwischenablage.Foto.Aktion.Print,
+            Zwischenablage.Foto.Werkzeug.EllipseThick => Zwischenablage.Foto.Aktion.FlipHorizontal,
+            Zwischenablage.Foto.Werkzeug.Arrow => Zwischenablage.Foto.Aktion.ZoomReset,
+            Zwischenablage.Foto.Werkzeug.ArrowThick => Zwischenablage.Foto.Aktion.Export,
+            Zwischenablage.Foto.Werkzeug.TextTool => Zwischenablage.Foto.Aktion.RotateBack,
+            Zwischenablage.Foto.Werkzeug.TextToolThick => Zwischenablage.Foto.Aktion.FlipVertical,
+            Zwischenablage.Foto.Werkzeug.BlurTool => Zwischenablage.Foto.Aktion.Share,
+            Zwischenablage.Foto.Werkzeug.BlurToolThick => Zwischenablage.Foto.Aktion.Select,
+            Zwischenablage.Foto.Werkzeug.Pixelate => Zwischenablage.Foto.Aktion.Crop,
+            Zwischenablage.Foto.Werkzeug.PixelateThick => Zwischenablage.Foto.Aktion.SelectAll,
             _ => null,
         };
     }
@@ -1265,7 +1266,7 @@ public sealed class CaptureWindow : Window
         sidebarPanel.Children.Clear();
         sidebarPanel.Children.Add(new TextBlock
         {
-            Text = currentTool is { } tool ? ToolLabels.A[tool] : Localizer.Translate("Kein Werkzeug"),
+            Text = currentTool is { } tool ? MenuLabels.ToolLabels[tool] : Localizer.Translate("Kein Werkzeug"),
             FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 12)
         });
 
@@ -1293,7 +1294,7 @@ public sealed class CaptureWindow : Window
 
         var hexBox = new TextBox
         {
-            Text = CaptureOptions.A(drawColor),
+            Text = Settings.ToHex(drawColor),
             Margin = new Thickness(0, 4, 0, 12),
             Padding = new Thickness(6, 4, 6, 4),
             Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)0x2d, (byte)0x30, (byte)0x38)),
@@ -1306,7 +1307,7 @@ public sealed class CaptureWindow : Window
         {
             if (args.Key != Key.Enter) return;
 
-            System.Windows.Media.Color? parsed = CaptureOptions.A(hexBox.Text.Trim());
+            System.Windows.Media.Color? parsed = Settings.ParseColor(hexBox.Text.Trim());
             if (parsed.HasValue) { drawColor = parsed.Value; BuildSidebar(); }
 
             Keyboard.Focus(this);
@@ -1399,8 +1400,8 @@ public sealed class CaptureWindow : Window
         var brush = new SolidColorBrush(drawColor);
         FrameworkElement? preview = currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Magnifier or Zwischenablage.Foto.Werkzeug.Highlighter => CreateLinePreview(brush, strokeWidth / dpiScale),
-            Zwischenablage.Foto.Werkzeug.Stamp => new TextBlock
+            Zwischenablage.Foto.Werkzeug.Arrow or Zwischenablage.Foto.Werkzeug.ArrowThick => CreateLinePreview(brush, strokeWidth / dpiScale),
+            Zwischenablage.Foto.Werkzeug.TextTool => new TextBlock
             {
                 Text = "Aa",
                 FontSize = Math.Min(textSize / dpiScale, 60),
@@ -1408,8 +1409,8 @@ public sealed class CaptureWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
-            Zwischenablage.Foto.Werkzeug.EllipseTool => CreateLinePreview(new SolidColorBrush(System.Windows.Media.Color.FromArgb(110, drawColor.R, drawColor.G, drawColor.B)), markerSize * 3 / dpiScale),
-            Zwischenablage.Foto.Werkzeug.LineTool or Zwischenablage.Foto.Werkzeug.RotateTool or Zwischenablage.Foto.Werkzeug.NumberTool => null,
+            Zwischenablage.Foto.Werkzeug.Eraser => CreateLinePreview(new SolidColorBrush(System.Windows.Media.Color.FromArgb(110, drawColor.R, drawColor.G, drawColor.B)), markerSize * 3 / dpiScale),
+            Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextToolThick => null,
             _ => CreateLinePreview(brush, strokeWidth / dpiScale),
         };
 
@@ -1445,11 +1446,11 @@ public sealed class CaptureWindow : Window
     {
         return currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Stamp => Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize }),
-            Zwischenablage.Foto.Werkzeug.EllipseTool => Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize }),
-            Zwischenablage.Foto.Werkzeug.NumberTool => Localizer.TranslateFormat("Größe {0}", new object[] { counterSize }),
-            Zwischenablage.Foto.Werkzeug.RotateTool => Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize }),
-            Zwischenablage.Foto.Werkzeug.LineTool => Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius }),
+            Zwischenablage.Foto.Werkzeug.TextTool => Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize }),
+            Zwischenablage.Foto.Werkzeug.Eraser => Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize }),
+            Zwischenablage.Foto.Werkzeug.TextToolThick => Localizer.TranslateFormat("Größe {0}", new object[] { counterSize }),
+            Zwischenablage.Foto.Werkzeug.EllipseThick => Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize }),
+            Zwischenablage.Foto.Werkzeug.Brush => Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius }),
             _ => Localizer.TranslateFormat("Strichstärke {0}", new object[] { strokeWidth }),
         };
     }
@@ -1501,7 +1502,7 @@ public sealed class CaptureWindow : Window
         if (License.Plus)
             return true;
 
-        if (tool == Zwischenablage.Foto.Werkzeug.ArrowTool || tool is Zwischenablage.Foto.Werkzeug.BlurTool or Zwischenablage.Foto.Werkzeug.PixelateTool or Zwischenablage.Foto.Werkzeug.CropTool)
+        if (tool == Zwischenablage.Foto.Werkzeug.EraserThick || tool is Zwischenablage.Foto.Werkzeug.Rectangle or Zwischenablage.Foto.Werkzeug.RectangleThick or Zwischenablage.Foto.Werkzeug.Ellipse)
             return true;
 
         return false;
@@ -1517,19 +1518,19 @@ public sealed class CaptureWindow : Window
 
         switch (tool)
         {
-            case Zwischenablage.Foto.Werkzeug.TextTool:
+            case Zwischenablage.Foto.Werkzeug.Line:
                 if (textInput is not null) CommitTextInput(true);
                 else if (annotations.Count > 0) { redoStack.Push(annotations[annotations.Count - 1]); annotations.RemoveAt(annotations.Count - 1); }
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Magnifier:
+            case Zwischenablage.Foto.Werkzeug.Arrow:
                 if (redoStack.Count > 0) annotations.Add(redoStack.Pop());
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Pointer: ChangeSize(1); break;
-            case Zwischenablage.Foto.Werkzeug.Hand: ChangeSize(-1); break;
+            case Zwischenablage.Foto.Werkzeug.BlurTool: ChangeSize(1); break;
+            case Zwischenablage.Foto.Werkzeug.BlurToolThick: ChangeSize(-1); break;
 
-            case Zwischenablage.Foto.Werkzeug.PixelateTool: Cancel(); return;
+            case Zwischenablage.Foto.Werkzeug.RectangleThick: Cancel(); return;
 
             default:
                 if (selection is null)
@@ -1545,32 +1546,32 @@ public sealed class CaptureWindow : Window
 
                 switch (tool)
                 {
-                    case Zwischenablage.Foto.Werkzeug.Marker:
+                    case Zwischenablage.Foto.Werkzeug.LineThick:
                         Close();
-                        app.CopyImage(result, options);
+                        app.CopyImageToClipboard(result, options);
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.BlurTool:
+                    case Zwischenablage.Foto.Werkzeug.Rectangle:
                         hiddenForSave = true;
                         Hide();
-                        app.SaveScreenshot(result, options, !options.OrdnerFest);
+                        app.SaveImageToFile(result, options, !options.OrdnerFest);
                         Close();
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.CropTool:
+                    case Zwischenablage.Foto.Werkzeug.Ellipse:
                         Close();
-                        app.OpenScreenshotWith(result);
+                        app.OpenScreenshotInViewer(result);
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.Highlighter:
+                    case Zwischenablage.Foto.Werkzeug.ArrowThick:
                         Rect pinned = selection.Value;
                         Close();
-                        new B(result, (int)pinned.X + bounds.X, (int)pinned.Y + bounds.Y, accentBrush, options.AnheftenGlatt).Show();
+                        new PinnedImageWindow(result, (int)pinned.X + bounds.X, (int)pinned.Y + bounds.Y, accentBrush, options.AnheftenGlatt).Show();
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.MeasureTool:
+                    case Zwischenablage.Foto.Werkzeug.PixelateThick:
                         Close();
-                        app.CopyImage(result, options);
+                        app.CopyImageToClipboard(result, options);
                         break;
                 }
                 break;
@@ -1581,7 +1582,7 @@ public sealed class CaptureWindow : Window
 
     private void Cancel()
     {
-        if (!finished && options.MeldungAbbruch) app.ShowBalloon(Localizer.Translate(""), "");
+        if (!finished && options.MeldungAbbruch) app.ShowBalloon(Localizer.Translate("Bildschirmfoto abgebrochen"), "");
         finished = true;
         Close();
     }
@@ -1590,7 +1591,7 @@ public sealed class CaptureWindow : Window
     {
         try
         {
-            options.Zeichenfarbe = CaptureOptions.A(drawColor);
+            options.Zeichenfarbe = Settings.ToHex(drawColor);
             options.Staerke = strokeWidth;
             options.Schriftgroesse = textSize;
             options.ZaehlerGroesse = counterSize;
