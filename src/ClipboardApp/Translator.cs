@@ -118,7 +118,7 @@ public static class Translator
     ("dd.MM.yyyy", "MM/dd/yyyy"), ("dd.MM.yyyy HH:mm", "MM/dd/yyyy HH:mm"),
     ("Nur in Clipstead Plus", "Only in Clipstead Plus"),
     ("Suchen … einfach lostippen", "Search … just start typing"), ("Leiste festpinnen", "Keep history bar open"),
-    ("Alle", "All"), ("Text", "Text"), ("Bilder", "Images"), ("Angeheftet", "Pinned"),
+    ("Alle", "All"), ("Text", "Text"), ("Bilder", "Images"), ("Dateien", "Files"), ("Angeheftet", "Pinned"),
     ("Enter einfügen · Umschalt+Enter als Text", "Enter to paste · Shift+Enter as text"),
     ("Festgepinnt · Enter einfügen", "Kept open · Enter to paste"),
     ("Noch nichts kopiert.", "Nothing copied yet."), ("Nichts gefunden.", "Nothing found."),
@@ -152,6 +152,7 @@ public static class Translator
   private static readonly (string, string)[] SettingsTexts =
   {
     ("Clipstead – Einstellungen", "Clipstead – Settings"), ("Einstellungen", "Settings"),
+    ("Sprache", "Language"), ("automatisch", "automatic"),
     ("Schließen (Esc)", "Close (Esc)"),
     ("Abbrechen", "Cancel"), ("Speichern", "Save"), ("Übersicht", "Overview"),
     ("Verlauf", "History"), ("Bildschirmfoto", "Screenshot"),

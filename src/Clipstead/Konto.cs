@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Zwischenablage.Daten;
 
 namespace ClipboardApp;
 

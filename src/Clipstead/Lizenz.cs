@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
+using Zwischenablage.Daten;
 
 namespace App.Distribution;
 
@@ -26,7 +27,7 @@ public static class License
     private const string LimitSettingKey = "lizenz.grenze";
 
     /// <summary>Die Datenbank, in der die Lizenz gespeichert wird.</summary>
-    private static ClipboardDatabase database;
+    private static EncryptedHistoryDb database;
 
     /// <summary>Ob die geprüfte Urkunde Plus freischaltet.</summary>
     private static bool plusGranted;
@@ -97,7 +98,7 @@ public static class License
         }
     }
 
-    public static void Initialize(ClipboardDatabase db)
+    public static void Initialize(EncryptedHistoryDb db)
     {
         database = db;
         string install = db.GetSetting(InstallSettingKey);

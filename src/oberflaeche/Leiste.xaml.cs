@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ClipboardApp;
 using Zwischenablage.Daten;
+using ClipboardMonitor = App.Distribution.ClipboardMonitor;
 
 namespace Zwischenablage.Oberflaeche;
 
@@ -229,9 +230,9 @@ public partial class Leiste : Window
     {
         get
         {
-            if (filterImagesRadio.IsChecked == true) return Filter.ExceptFiles;
-            if (filterTextRadio.IsChecked == true) return Filter.Files;
-            if (filterFilesRadio.IsChecked == true) return Filter.Pinned;
+            if (filterImagesRadio.IsChecked == true) return Filter.Images;
+            if (filterTextRadio.IsChecked == true) return Filter.Text;
+            if (filterFilesRadio.IsChecked == true) return Filter.Files;
             return Filter.All;
         }
     }
@@ -277,7 +278,7 @@ public partial class Leiste : Window
 
     private void Schutzhinweis()
     {
-        hintText.Text = Translator.Translate("Nur in Veldelio Plus · Einstellungen → Über");
+        hintText.Text = Translator.Translate("Nur in Clipstead Plus · Einstellungen → Über");
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
         timer.Tick += (_, _) =>
         {
@@ -644,7 +645,7 @@ public partial class Leiste : Window
     {
         var tresor = _app.Tresor;
         if (tresor is null || !tresor.Offen || GesperrtMitHinweis(eintrag)) return;
-        var daten = ClipboardMonitor.BuildDragData(tresor.GetEntry(eintrag.Id));
+        var daten = ClipboardMonitor.CreateDataObject(tresor.GetEntry(eintrag.Id));
         _ziehtGerade = true;
         DragDropEffects wirkung;
         try
@@ -685,9 +686,9 @@ public partial class Leiste : Window
         var inhalt = tresor.GetEntry(eintrag.Id);
         previewImage.Source = null;
         previewText.Text = "";
-        if (eintrag.Art == ClipboardContentKind.Files && inhalt.Png != null)
+        if (eintrag.Art == ClipboardContentKind.Image && inhalt.Png != null)
         {
-            previewImage.Source = ImageHelper.DecodeImage(inhalt.Png);
+            previewImage.Source = ImageUtilities.DecodeImage(inhalt.Png);
             previewText.Visibility = Visibility.Collapsed;
         }
         else
@@ -697,9 +698,9 @@ public partial class Leiste : Window
             previewText.Visibility = Visibility.Visible;
             previewText.ScrollToHome();
         }
-        titleText.Text = eintrag.Art == ClipboardContentKind.Files
+        titleText.Text = eintrag.Art == ClipboardContentKind.Image
             ? eintrag.Titel
-            : eintrag.Art == ClipboardContentKind.Image
+            : eintrag.Art == ClipboardContentKind.Files
                 ? Translator.FormatText("{0} Datei(en)", new object[] { inhalt.Dateien?.Length ?? 0 })
                 : Translator.FormatText("{0:N0} Zeichen", new object[] { inhalt.Text?.Length ?? 0 });
         detailsText.Text = $"{eintrag.QuelleAnzeige} · {eintrag.Zeit.ToString(Translator.Translate("dd.MM.yyyy HH:mm"))} · {GroesseText(eintrag.Groesse)}";
@@ -707,7 +708,7 @@ public partial class Leiste : Window
             ? Translator.Translate("Lösen")
             : Translator.Translate("Anheften");
         editButton.Visibility = eintrag.Art == ClipboardContentKind.Text ? Visibility.Visible : Visibility.Collapsed;
-        pasteAsTextButton.Visibility = eintrag.Art == ClipboardContentKind.Files ? Visibility.Collapsed : Visibility.Visible;
+        pasteAsTextButton.Visibility = eintrag.Art == ClipboardContentKind.Image ? Visibility.Collapsed : Visibility.Visible;
         if (actionPopup.Placement is PlacementMode.Bottom or PlacementMode.Top
             && entryListBox.ItemContainerGenerator.ContainerFromItem(eintrag) is FrameworkElement element)
         {
@@ -732,7 +733,7 @@ public partial class Leiste : Window
         var tresor = _app.Tresor;
         if (tresor is null || !tresor.Offen || GesperrtMitHinweis(eintrag)) return;
         var eingang = tresor.GetEntry(eintrag.Id);
-        _app.Ablage.SetClipboard(eingang, alsText);
+        _app.Ablage.WriteToClipboard(eingang, alsText);
         tresor.MoveToTop(eintrag.Id);
         _trefferVeraltet = true;
         nint ziel = Festgepinnt ? _app.LetztesFremdesFenster : _zielFenster;

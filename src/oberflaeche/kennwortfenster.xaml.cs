@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using App.Distribution;
+using Zwischenablage.Daten;
 
 namespace Zwischenablage.Oberflaeche
 {
@@ -12,7 +13,7 @@ namespace Zwischenablage.Oberflaeche
 
     public partial class KennwortFenster : Window
     {
-        private readonly ClipboardDatabase datenbank;
+        private readonly EncryptedHistoryDb datenbank;
         private KennwortZweck zweck;
         private int fehlversuche;
         private bool nichtErreichbar;
@@ -25,7 +26,7 @@ namespace Zwischenablage.Oberflaeche
         /// </summary>
         private DateTime ersterNeustartKlick = DateTime.MinValue;
 
-        public KennwortFenster(ClipboardDatabase d, KennwortZweck e)
+        public KennwortFenster(EncryptedHistoryDb d, KennwortZweck e)
         {
             datenbank = d;
             InitializeComponent();
@@ -173,7 +174,7 @@ namespace Zwischenablage.Oberflaeche
         /// <summary>Prüft das Kennwort an der gewählten Verlaufsdatei, kopiert sie samt -wal und -shm an den Speicherort des Verlaufs und entsperrt sie dort.</summary>
         private void VerlaufUebernehmen(string d)
         {
-            using (var e = new ClipboardDatabase(importPfad))
+            using (var e = new EncryptedHistoryDb(importPfad))
                 e.Unlock(d);
             var f = datenbank.Pfad;
             if (!string.Equals(Path.GetFullPath(importPfad), Path.GetFullPath(f), StringComparison.OrdinalIgnoreCase))
@@ -204,7 +205,7 @@ namespace Zwischenablage.Oberflaeche
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             };
             if (d.ShowDialog(this) != true) return;
-            var e = new ClipboardDatabase(d.FileName);
+            var e = new EncryptedHistoryDb(d.FileName);
             if (!e.Existiert) { Fehler(Localizer.Translate("Das ist keine Verlaufsdatei von Clipstead.")); return; }
             importPfad = d.FileName;
             SetupPanel.Visibility = Visibility.Collapsed;

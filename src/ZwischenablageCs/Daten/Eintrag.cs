@@ -50,14 +50,14 @@ public sealed class Eintrag : INotifyPropertyChanged
     /// <summary>Nur falls eine Nummer von 1 bis 10 vergeben ist; 10 wird als 0 angezeigt.</summary>
     public string NummerText => nummer is < 1 or > 10 ? "" : (nummer % 10).ToString();
 
-    public string Titel => Art == ClipboardContentKind.Files
+    public string Titel => Art == ClipboardContentKind.Image
         ? global::ClipboardApp.Translator.FormatText("Bild {0} × {1}", new object[] { BildBreite, BildHoehe })
         : Kurztext;
 
     public string Kennzeichen => Art switch
     {
-        ClipboardContentKind.Files => "",
-        ClipboardContentKind.Image => "D",
+        ClipboardContentKind.Image => "",
+        ClipboardContentKind.Files => "D",
         _ => Kurztext.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "L" : "T",
     };
 
