@@ -27,7 +27,7 @@ public sealed class Eintrag : INotifyPropertyChanged
     public int BildBreite { get; init; }
     public int BildHoehe { get; init; }
 
-    public BitmapSource? Vorschau { get; init; }
+    public BitmapSource? Vorschau { get; set; }
 
     public bool Angeheftet
     {

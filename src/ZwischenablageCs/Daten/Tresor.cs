@@ -169,7 +169,7 @@ public sealed class EncryptedHistoryDb : IDisposable
             using var leser = befehl.ExecuteReader();
             while (leser.Read())
             {
-                liste.Add(new Eintrag
+                var eintrag = new Eintrag
                 {
                     Id = leser.GetInt64(0),
                     Zeit = new DateTime(leser.GetInt64(1)),
@@ -179,13 +179,18 @@ public sealed class EncryptedHistoryDb : IDisposable
                     Groesse = leser.GetInt64(5),
                     BildBreite = leser.GetInt32(6),
                     BildHoehe = leser.GetInt32(7),
-                    Vorschau = leser.IsDBNull(8) ? null : ImageUtilities.DecodeImage((byte[])leser[8]),
+
                     Angeheftet = leser.GetBoolean(9),
-                });
+                };
+                if (!leser.IsDBNull(8)) VorschauSetzen(eintrag, (byte[])leser[8]);
+                liste.Add(eintrag);
             }
         }
         return liste;
     }
+
+    /// <summary>Eigene Methode: nur Einträge mit Miniatur brauchen dafür WPF.</summary>
+    private static void VorschauSetzen(Eintrag eintrag, byte[] miniatur) => eintrag.Vorschau = ImageUtilities.DecodeImage(miniatur);
 
     public long CountEntries()
     {
