@@ -180,7 +180,7 @@ public partial class App : Application
     {
         // Mit InVerlauf wird die eigene Belegung nicht übergangen und landet so im Verlauf.
         Ablage.WriteToClipboard(new ClipboardPayload { Png = ImageUtilities.EncodePng(bild) }, false, settings.InVerlauf);
-        if (settings.NachKopierenSpeichern) SaveImageToFile(bild, settings, false);
+        if (settings.NachKopierenSpeichern) SaveImageToFile(bild, settings, !settings.OrdnerFest);
         if (settings.MeldungGespeichert)
         {
             ShowBalloon(Translator.Translate("Bildschirmfoto kopiert"),
