@@ -677,6 +677,7 @@ public sealed class CaptureOverlay : System.Windows.Window
             }
             return;
         }
+        if (p.OriginalSource is TextBox) return;   // Farbfeld der Seitenleiste: die Tasten gehören dem Feld
 
         if (taste == System.Windows.Input.Key.F1) { p.Handled = true; showHelp = !showHelp; overlayCanvas.InvalidateVisual(); return; }   // Bedienhilfe
         if (taste == System.Windows.Input.Key.Escape)

@@ -353,7 +353,7 @@ public sealed class ClipboardMonitor : IDisposable
         }
         if (o.Dateien != null) {
             StringCollection pfade = new();
-            pfade.AddRange(o.Dateien.Where(File.Exists).ToArray());
+            pfade.AddRange(o.Dateien.Where(pfad => File.Exists(pfad) || Directory.Exists(pfad)).ToArray());
             daten.SetFileDropList(pfade);
         }
         if (o.Text != null) {

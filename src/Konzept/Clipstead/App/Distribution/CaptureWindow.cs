@@ -851,6 +851,8 @@ public sealed class CaptureWindow : Window
             return;
         }
 
+        if (e.OriginalSource is TextBox) return;   // Farbfeld der Seitenleiste: die Tasten gehören dem Feld
+
         if (key == Key.F1)
         {
             e.Handled = true;
