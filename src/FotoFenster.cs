@@ -33,8 +33,8 @@ public sealed class CaptureOverlay : System.Windows.Window
     private readonly Canvas controlLayer = new();
     private readonly StackPanel sidebarContent = new();
     private readonly Border sidebar;
-    private readonly Dictionary<(Key, ModifierKeys), Zwischenablage.Foto.Aktion> shortcuts = new();
-    private readonly Dictionary<Zwischenablage.Foto.Werkzeug, Button> toolButtons = new();
+    private readonly Dictionary<(Key, ModifierKeys), Aktion> shortcuts = new();
+    private readonly Dictionary<Werkzeug, Button> toolButtons = new();
     private readonly List<AnnotationBase> annotations = new();
     private readonly Stack<AnnotationBase> redoStack = new();
     private readonly Stopwatch stopwatch;
@@ -44,7 +44,7 @@ public sealed class CaptureOverlay : System.Windows.Window
     private readonly SolidColorBrush dimBrush;
     private Rect? selection;
     private AnnotationBase? currentAnnotation;
-    private Zwischenablage.Foto.Werkzeug? activeTool;
+    private Werkzeug? activeTool;
     private Color drawColor;
     private int strokeWidth;
     private int fontSize;
@@ -96,7 +96,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         ((System.Windows.Freezable)contrastBrush).Freeze();
         dimBrush = new SolidColorBrush(Color.FromArgb((byte)p.Deckkraft, 0, 0, 0));
         ((System.Windows.Freezable)dimBrush).Freeze();
-        foreach (Zwischenablage.Foto.Aktion aktion in Enum.GetValues(typeof(Zwischenablage.Foto.Aktion)))
+        foreach (Aktion aktion in Enum.GetValues(typeof(Aktion)))
         {
             if (Settings.ParseHotkey(p.GetShortcut(aktion)) is { } v) shortcuts[v] = aktion;
         }
@@ -190,8 +190,8 @@ public sealed class CaptureOverlay : System.Windows.Window
         return new Rect(0, 0, screenBounds.Width, screenBounds.Height);
     }
 
-    private bool IsDrawingTool(Zwischenablage.Foto.Werkzeug? o) => o is
-        Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextTool or Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate;
+    private bool IsDrawingTool(Werkzeug? o) => o is
+        Werkzeug.Pen or Werkzeug.Line or Werkzeug.Arrow or Werkzeug.Frame or Werkzeug.FilledRectangle or Werkzeug.Circle or Werkzeug.Highlighter or Werkzeug.Pixelate or Werkzeug.Text or Werkzeug.Counter or Werkzeug.Invert;
 
     // MARK: - Zeichnen
 
@@ -374,7 +374,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         if (textInput is not null) { CommitTextInput(false); return; }
 
         overlayCanvas.CaptureMouse();
-        if (p.ClickCount == 2 && selection is { } r && r.Contains(punkt) && activeTool is null && settings.DoppelklickKopiert) { RunTool(Zwischenablage.Foto.Werkzeug.LineThick); return; }
+        if (p.ClickCount == 2 && selection is { } r && r.Contains(punkt) && activeTool is null && settings.DoppelklickKopiert) { RunTool(Werkzeug.Copy); return; }
         if (selection is { } bestehend)
         {
             resizeHandle = HitHandle(bestehend, punkt);
@@ -383,7 +383,7 @@ public sealed class CaptureOverlay : System.Windows.Window
                 dragMode = DragMode.Resizing; dragStart = punkt; dragStartSelection = bestehend; SetToolbarVisible(false); return;
             }
             if (IsDrawingTool(activeTool)) { StartAnnotation(punkt); return; }
-            if (bestehend.Contains(punkt) || activeTool == Zwischenablage.Foto.Werkzeug.EraserThick) { dragMode = DragMode.Moving; dragStart = punkt; dragStartSelection = bestehend; SetToolbarVisible(false); return; }
+            if (bestehend.Contains(punkt) || activeTool == Werkzeug.MoveSelection) { dragMode = DragMode.Moving; dragStart = punkt; dragStartSelection = bestehend; SetToolbarVisible(false); return; }
             if (annotations.Count > 0) return;   // mit Zeichnungen bleibt der Ausschnitt stehen
         }
 
@@ -393,21 +393,21 @@ public sealed class CaptureOverlay : System.Windows.Window
     private void StartAnnotation(Point o)
     {
         redoStack.Clear();
-        if (activeTool == Zwischenablage.Foto.Werkzeug.TextTool) { StartTextInput(o); return; }   // Text entsteht als Eingabefeld, nicht durch Ziehen
+        if (activeTool == Werkzeug.Text) { StartTextInput(o); return; }   // Text entsteht als Eingabefeld, nicht durch Ziehen
 
         dragMode = DragMode.Drawing;
         currentAnnotation = activeTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pen => new FreehandStroke(o) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.PenThick => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.Marker => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
-            Zwischenablage.Foto.Werkzeug.Eraser => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
-            Zwischenablage.Foto.Werkzeug.MarkerThick => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Freehand, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.Brush => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.FreehandFilled, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.BrushThick => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Square },
-            Zwischenablage.Foto.Werkzeug.EllipseThick => new ShapeAnnotation(o) { Form = Zwischenablage.Foto.Form.SquareFilled, Block = Math.Max(3, pixelSize * 5) },
-            Zwischenablage.Foto.Werkzeug.Pixelate => new ShapeAnnotation(o) { Form = Zwischenablage.Foto.Form.Circle },
-            Zwischenablage.Foto.Werkzeug.TextToolThick => new NumberMarker(o) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = settings.ZaehlerRand },
+            Werkzeug.Pen => new FreehandStroke(o) { Farbe = drawColor, Staerke = strokeWidth },
+            Werkzeug.Line => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth },
+            Werkzeug.Arrow => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
+            Werkzeug.Highlighter => new ArrowAnnotation(o) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
+            Werkzeug.Frame => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.Frame, Radius = cornerRadius * 2 },
+            Werkzeug.FilledRectangle => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.FilledRectangle, Radius = cornerRadius * 2 },
+            Werkzeug.Circle => new ShapeAnnotation(o) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.Circle },
+            Werkzeug.Pixelate => new ShapeAnnotation(o) { Form = Form.Pixelated, Block = Math.Max(3, pixelSize * 5) },
+            Werkzeug.Invert => new ShapeAnnotation(o) { Form = Form.Inverted },
+            Werkzeug.Counter => new NumberMarker(o) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = settings.ZaehlerRand },
             _ => null
         };
         overlayCanvas.InvalidateVisual();
@@ -470,7 +470,7 @@ public sealed class CaptureOverlay : System.Windows.Window
             }
             else
             {
-                if (currentAnnotation is ShapeAnnotation nummerierbar && (nummerierbar.Form is Zwischenablage.Foto.Form.FreehandFilled or Zwischenablage.Foto.Form.Freehand or Zwischenablage.Foto.Form.Square) && settings.FormenNummerieren)
+                if (currentAnnotation is ShapeAnnotation nummerierbar && (nummerierbar.Form is Form.FilledRectangle or Form.Frame or Form.Circle) && settings.FormenNummerieren)
                     nummerierbar.Nummer = NextNumber();
                 annotations.Add(currentAnnotation);
             }
@@ -493,7 +493,7 @@ public sealed class CaptureOverlay : System.Windows.Window
             }
         }
         if (vorher == DragMode.Creating && selection is { } fertig && fertig.Width >= 3 && fertig.Height >= 3 && activeTool is null && LicenseManager.Plus)
-            activeTool = Zwischenablage.Foto.Werkzeug.MarkerThick;
+            activeTool = Werkzeug.Frame;
         BuildToolbar();
         overlayCanvas.Cursor = GetCursor(mousePosition);
         overlayCanvas.InvalidateVisual();
@@ -536,24 +536,24 @@ public sealed class CaptureOverlay : System.Windows.Window
         string meldung;
         switch (activeTool)
         {
-            case Zwischenablage.Foto.Werkzeug.TextTool:
+            case Werkzeug.Text:
                 fontSize = System.Math.Clamp(fontSize + o * 2, 6, 200);
                 meldung = Translator.FormatText("Schriftgröße {0}", new object[] { fontSize });
                 if (textInput is not null) textInput.FontSize = fontSize / dpiScale;
                 break;
-            case Zwischenablage.Foto.Werkzeug.Eraser:
+            case Werkzeug.Highlighter:
                 markerSize = System.Math.Clamp(markerSize + o, 1, 100);
                 meldung = Translator.FormatText("Markerbreite {0}", new object[] { markerSize });
                 break;
-            case Zwischenablage.Foto.Werkzeug.TextToolThick:
+            case Werkzeug.Counter:
                 counterSize = System.Math.Clamp(counterSize + o, 1, 20);
                 meldung = Translator.FormatText("Größe {0}", new object[] { counterSize });
                 break;
-            case Zwischenablage.Foto.Werkzeug.EllipseThick:
+            case Werkzeug.Pixelate:
                 pixelSize = System.Math.Clamp(pixelSize + o, 1, 50);
                 meldung = Translator.FormatText("Pixelgröße {0}", new object[] { pixelSize });
                 break;
-            case Zwischenablage.Foto.Werkzeug.Brush:
+            case Werkzeug.FilledRectangle:
                 cornerRadius = System.Math.Clamp(cornerRadius + o, 0, 50);
                 meldung = Translator.FormatText("Eckenradius {0}", new object[] { cornerRadius });
                 break;
@@ -616,8 +616,8 @@ public sealed class CaptureOverlay : System.Windows.Window
         if (selection is not { } r) return System.Windows.Input.Cursors.Cross;
         var g = HitHandle(r, o);
         if (g >= 0) return g switch { 0 or 4 => System.Windows.Input.Cursors.SizeNWSE, 2 or 6 => System.Windows.Input.Cursors.SizeNESW, 1 or 5 => System.Windows.Input.Cursors.SizeNS, _ => System.Windows.Input.Cursors.SizeWE };
-        if (IsDrawingTool(activeTool)) return activeTool == Zwischenablage.Foto.Werkzeug.TextTool ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
-        if (!r.Contains(o) && activeTool != Zwischenablage.Foto.Werkzeug.EraserThick) return System.Windows.Input.Cursors.Cross;
+        if (IsDrawingTool(activeTool)) return activeTool == Werkzeug.Text ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
+        if (!r.Contains(o) && activeTool != Werkzeug.MoveSelection) return System.Windows.Input.Cursors.Cross;
         return System.Windows.Input.Cursors.SizeAll;
     }
 
@@ -670,7 +670,7 @@ public sealed class CaptureOverlay : System.Windows.Window
             // Im Eingabefeld gehören die Tasten dem Feld – nur Escape verwirft, und das Kürzel
             // zum Abwählen des Werkzeugs übernimmt den Text.
             if (taste == Key.Escape) { CommitTextInput(true); p.Handled = true; return; }
-            if (shortcuts.TryGetValue((taste, modifikatoren), out var fa) && fa is Zwischenablage.Foto.Aktion.Group)
+            if (shortcuts.TryGetValue((taste, modifikatoren), out var fa) && fa is Aktion.FinishTool)
             {
                 CommitTextInput(false);
                 p.Handled = true;
@@ -686,7 +686,7 @@ public sealed class CaptureOverlay : System.Windows.Window
             if (showHelp) { showHelp = false; overlayCanvas.InvalidateVisual(); return; }
             if (colorWheelOpen) { colorWheelOpen = false; overlayCanvas.InvalidateVisual(); return; }
             if (dragMode == DragMode.Drawing && currentAnnotation is not null) { currentAnnotation = null; dragMode = DragMode.Idle; overlayCanvas.ReleaseMouseCapture(); overlayCanvas.InvalidateVisual(); return; }
-            if (annotations.Count > 0) { RunTool(Zwischenablage.Foto.Werkzeug.Line); ShowHint(Translator.Translate("Letzter Schritt entfernt")); return; }
+            if (annotations.Count > 0) { RunTool(Werkzeug.Undo); ShowHint(Translator.Translate("Letzter Schritt entfernt")); return; }
             CancelCapture();
             return;
         }
@@ -695,55 +695,55 @@ public sealed class CaptureOverlay : System.Windows.Window
         ExecuteAction(aktion);
     }
 
-    private void ExecuteAction(Zwischenablage.Foto.Aktion o)
+    private void ExecuteAction(Aktion o)
     {
         switch (o)
         {
-            case Zwischenablage.Foto.Aktion.Undo: SelectTool(Zwischenablage.Foto.Werkzeug.Pen); break;
-            case Zwischenablage.Foto.Aktion.Redo: SelectTool(Zwischenablage.Foto.Werkzeug.PenThick); break;
-            case Zwischenablage.Foto.Aktion.Copy: SelectTool(Zwischenablage.Foto.Werkzeug.Marker); break;
-            case Zwischenablage.Foto.Aktion.Cut: SelectTool(Zwischenablage.Foto.Werkzeug.MarkerThick); break;
-            case Zwischenablage.Foto.Aktion.Paste: SelectTool(Zwischenablage.Foto.Werkzeug.Brush); break;
-            case Zwischenablage.Foto.Aktion.Delete: SelectTool(Zwischenablage.Foto.Werkzeug.BrushThick); break;
-            case Zwischenablage.Foto.Aktion.Rotate: SelectTool(Zwischenablage.Foto.Werkzeug.Eraser); break;
-            case Zwischenablage.Foto.Aktion.RotateBack: SelectTool(Zwischenablage.Foto.Werkzeug.TextTool); break;
-            case Zwischenablage.Foto.Aktion.FlipHorizontal: SelectTool(Zwischenablage.Foto.Werkzeug.EllipseThick); break;
-            case Zwischenablage.Foto.Aktion.FlipVertical: SelectTool(Zwischenablage.Foto.Werkzeug.TextToolThick); break;
-            case Zwischenablage.Foto.Aktion.Crop: SelectTool(Zwischenablage.Foto.Werkzeug.Pixelate); break;
-            case Zwischenablage.Foto.Aktion.Resize: SelectTool(Zwischenablage.Foto.Werkzeug.EraserThick); break;
-            case Zwischenablage.Foto.Aktion.Zoom: RunTool(Zwischenablage.Foto.Werkzeug.Line); break;
-            case Zwischenablage.Foto.Aktion.ZoomReset: RunTool(Zwischenablage.Foto.Werkzeug.Arrow); break;
-            case Zwischenablage.Foto.Aktion.Save: RunTool(Zwischenablage.Foto.Werkzeug.LineThick); break;
-            case Zwischenablage.Foto.Aktion.SaveAs: RunTool(Zwischenablage.Foto.Werkzeug.Rectangle); break;
-            case Zwischenablage.Foto.Aktion.Open: case Zwischenablage.Foto.Aktion.Deselect: CancelCapture(); break;
-            case Zwischenablage.Foto.Aktion.Print: RunTool(Zwischenablage.Foto.Werkzeug.Ellipse); break;
-            case Zwischenablage.Foto.Aktion.Export: RunTool(Zwischenablage.Foto.Werkzeug.ArrowThick); break;
-            case Zwischenablage.Foto.Aktion.Share: AdjustSize(1); break;
-            case Zwischenablage.Foto.Aktion.Select: AdjustSize(-1); break;
-            case Zwischenablage.Foto.Aktion.SelectAll: RunTool(Zwischenablage.Foto.Werkzeug.PixelateThick); break;
-            case Zwischenablage.Foto.Aktion.Group: SelectTool((Zwischenablage.Foto.Werkzeug?)null); break;
-            case Zwischenablage.Foto.Aktion.Ungroup:
+            case Aktion.Pen: SelectTool(Werkzeug.Pen); break;
+            case Aktion.Line: SelectTool(Werkzeug.Line); break;
+            case Aktion.Arrow: SelectTool(Werkzeug.Arrow); break;
+            case Aktion.Frame: SelectTool(Werkzeug.Frame); break;
+            case Aktion.FilledRectangle: SelectTool(Werkzeug.FilledRectangle); break;
+            case Aktion.Circle: SelectTool(Werkzeug.Circle); break;
+            case Aktion.Highlighter: SelectTool(Werkzeug.Highlighter); break;
+            case Aktion.Text: SelectTool(Werkzeug.Text); break;
+            case Aktion.Pixelate: SelectTool(Werkzeug.Pixelate); break;
+            case Aktion.Counter: SelectTool(Werkzeug.Counter); break;
+            case Aktion.Invert: SelectTool(Werkzeug.Invert); break;
+            case Aktion.MoveSelection: SelectTool(Werkzeug.MoveSelection); break;
+            case Aktion.Undo: RunTool(Werkzeug.Undo); break;
+            case Aktion.Redo: RunTool(Werkzeug.Redo); break;
+            case Aktion.Copy: RunTool(Werkzeug.Copy); break;
+            case Aktion.Save: RunTool(Werkzeug.Save); break;
+            case Aktion.Close: case Aktion.Cancel: CancelCapture(); break;
+            case Aktion.OpenWith: RunTool(Werkzeug.OpenWith); break;
+            case Aktion.Pin: RunTool(Werkzeug.Pin); break;
+            case Aktion.Thicker: AdjustSize(1); break;
+            case Aktion.Thinner: AdjustSize(-1); break;
+            case Aktion.Accept: RunTool(Werkzeug.Accept); break;
+            case Aktion.FinishTool: SelectTool((Werkzeug?)null); break;
+            case Aktion.SelectAll:
                 selection = new Rect(0, 0, screenBounds.Width, screenBounds.Height);   // alles wählen
                 BuildToolbar();
                 break;
-            case Zwischenablage.Foto.Aktion.Front: ToggleSidebar(); break;
-            case Zwischenablage.Foto.Aktion.Back:
+            case Aktion.ToggleSidebar: ToggleSidebar(); break;
+            case Aktion.PickColor:
                 drawColor = GetPixelColor((int)mousePosition.X, (int)mousePosition.Y);
                 ShowHint(Translator.FormatText("Farbe {0}", new object[] { Settings.ToHex(drawColor) ?? "" }));
                 RefreshSidebar();
                 break;   // Farbe unter der Maus übernehmen, von der Tastatur aus
-            case Zwischenablage.Foto.Aktion.Lock: MoveSelection(0, -1); break;
-            case Zwischenablage.Foto.Aktion.Unlock: MoveSelection(0, 1); break;
-            case Zwischenablage.Foto.Aktion.Duplicate: MoveSelection(-1, 0); break;
-            case Zwischenablage.Foto.Aktion.Align: MoveSelection(1, 0); break;
-            case Zwischenablage.Foto.Aktion.Invert: MoveSelection(0, -1, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Grayscale: MoveSelection(0, 0, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Sepia: MoveSelection(-1, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.Brighten: MoveSelection(0, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.Darken: MoveSelection(0, -1, 0, 2); break;
-            case Zwischenablage.Foto.Aktion.Sharpen: MoveSelection(0, 1, 0, -2); break;
-            case Zwischenablage.Foto.Aktion.Blur: MoveSelection(1, 0, -2, 0); break;
-            case Zwischenablage.Foto.Aktion.Clear: MoveSelection(-1, 0, 2, 0); break;
+            case Aktion.MoveUp: MoveSelection(0, -1); break;
+            case Aktion.MoveDown: MoveSelection(0, 1); break;
+            case Aktion.MoveLeft: MoveSelection(-1, 0); break;
+            case Aktion.MoveRight: MoveSelection(1, 0); break;
+            case Aktion.GrowUp: MoveSelection(0, -1, 0, 1); break;
+            case Aktion.GrowDown: MoveSelection(0, 0, 0, 1); break;
+            case Aktion.GrowLeft: MoveSelection(-1, 0, 1, 0); break;
+            case Aktion.GrowRight: MoveSelection(0, 0, 1, 0); break;
+            case Aktion.Taller: MoveSelection(0, -1, 0, 2); break;
+            case Aktion.Shorter: MoveSelection(0, 1, 0, -2); break;
+            case Aktion.Narrower: MoveSelection(1, 0, -2, 0); break;
+            case Aktion.Wider: MoveSelection(-1, 0, 2, 0); break;
         }
         overlayCanvas.InvalidateVisual();
     }
@@ -761,7 +761,7 @@ public sealed class CaptureOverlay : System.Windows.Window
 
     // MARK: - Werkzeuge
 
-    private void SelectTool(Zwischenablage.Foto.Werkzeug? o)
+    private void SelectTool(Werkzeug? o)
     {
         if (o is { } w && !IsToolAvailable(w)) { ShowHint(Translator.Translate("Nur in Clipstead Plus")); return; }
         if (textInput is not null) CommitTextInput(false);
@@ -783,11 +783,11 @@ public sealed class CaptureOverlay : System.Windows.Window
     }
 
     /// <summary>Gruppe eines Werkzeugs in der Leiste; zwischen den Gruppen steht ein Trennstrich.</summary>
-    private static int GetToolGroup(Zwischenablage.Foto.Werkzeug o) => o switch
+    private static int GetToolGroup(Werkzeug o) => o switch
     {
-        Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.TextTool => 0,
-        Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate => 1,
-        Zwischenablage.Foto.Werkzeug.EraserThick or Zwischenablage.Foto.Werkzeug.Line or Zwischenablage.Foto.Werkzeug.Arrow or Zwischenablage.Foto.Werkzeug.BlurTool or Zwischenablage.Foto.Werkzeug.BlurToolThick => 2,
+        Werkzeug.Pen or Werkzeug.Line or Werkzeug.Arrow or Werkzeug.Highlighter or Werkzeug.Text => 0,
+        Werkzeug.Frame or Werkzeug.FilledRectangle or Werkzeug.Circle or Werkzeug.Pixelate or Werkzeug.Counter or Werkzeug.Invert => 1,
+        Werkzeug.MoveSelection or Werkzeug.Undo or Werkzeug.Redo or Werkzeug.Thicker or Werkzeug.Thinner => 2,
         _ => 3
     };
 
@@ -815,7 +815,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         var umfeld = GetScreenArea(new Point(r.X + r.Width / 2, r.Y + r.Height / 2));
         var reihe = new WrapPanel { MaxWidth = umfeld.Width / ps - 40 };
         int vorher = -1;
-        foreach (Zwischenablage.Foto.Werkzeug o in settings.Knoepfe.OrderBy(GetToolGroup))
+        foreach (Werkzeug o in settings.Knoepfe.OrderBy(GetToolGroup))
         {
             var gruppe = GetToolGroup(o);
             if (vorher >= 0 && gruppe != vorher)
@@ -892,7 +892,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         return ct;
     }
 
-    private Button CreateToolButton(Zwischenablage.Foto.Werkzeug o)
+    private Button CreateToolButton(Werkzeug o)
     {
         var aktion = GetToolAction(o);
         var tasten = aktion is { } va ? settings.GetShortcut(va) : "";
@@ -903,7 +903,7 @@ public sealed class CaptureOverlay : System.Windows.Window
         if (zeichnung.Fill is not null) zeichnung.SetBinding(System.Windows.Shapes.Shape.FillProperty, new System.Windows.Data.Binding("Foreground") { Source = schalter });
         else zeichnung.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Foreground") { Source = schalter });
         schalter.Content = zeichnung;
-        schalter.Click += (_, _) => { if (IsDrawingTool(o) || o == Zwischenablage.Foto.Werkzeug.EraserThick) SelectTool(o); else RunTool(o); };
+        schalter.Click += (_, _) => { if (IsDrawingTool(o) || o == Werkzeug.MoveSelection) SelectTool(o); else RunTool(o); };
         return schalter;
     }
 
@@ -933,30 +933,30 @@ public sealed class CaptureOverlay : System.Windows.Window
     }
 
     /// <summary>Welche Aktion zu einem Werkzeug gehört – ihr Tastenkürzel steht im Tooltip.</summary>
-    private static Zwischenablage.Foto.Aktion? GetToolAction(Zwischenablage.Foto.Werkzeug o) => o switch
+    private static Aktion? GetToolAction(Werkzeug o) => o switch
     {
-        Zwischenablage.Foto.Werkzeug.Pen => Zwischenablage.Foto.Aktion.Undo,
-        Zwischenablage.Foto.Werkzeug.PenThick => Zwischenablage.Foto.Aktion.Redo,
-        Zwischenablage.Foto.Werkzeug.Marker => Zwischenablage.Foto.Aktion.Copy,
-        Zwischenablage.Foto.Werkzeug.MarkerThick => Zwischenablage.Foto.Aktion.Cut,
-        Zwischenablage.Foto.Werkzeug.Brush => Zwischenablage.Foto.Aktion.Paste,
-        Zwischenablage.Foto.Werkzeug.BrushThick => Zwischenablage.Foto.Aktion.Delete,
-        Zwischenablage.Foto.Werkzeug.Eraser => Zwischenablage.Foto.Aktion.Rotate,
-        Zwischenablage.Foto.Werkzeug.EraserThick => Zwischenablage.Foto.Aktion.Resize,
-        Zwischenablage.Foto.Werkzeug.Line => Zwischenablage.Foto.Aktion.Zoom,
-        Zwischenablage.Foto.Werkzeug.LineThick => Zwischenablage.Foto.Aktion.Save,
-        Zwischenablage.Foto.Werkzeug.Rectangle => Zwischenablage.Foto.Aktion.SaveAs,
-        Zwischenablage.Foto.Werkzeug.RectangleThick => Zwischenablage.Foto.Aktion.Open,
-        Zwischenablage.Foto.Werkzeug.Ellipse => Zwischenablage.Foto.Aktion.Print,
-        Zwischenablage.Foto.Werkzeug.EllipseThick => Zwischenablage.Foto.Aktion.FlipHorizontal,
-        Zwischenablage.Foto.Werkzeug.Arrow => Zwischenablage.Foto.Aktion.ZoomReset,
-        Zwischenablage.Foto.Werkzeug.ArrowThick => Zwischenablage.Foto.Aktion.Export,
-        Zwischenablage.Foto.Werkzeug.TextTool => Zwischenablage.Foto.Aktion.RotateBack,
-        Zwischenablage.Foto.Werkzeug.TextToolThick => Zwischenablage.Foto.Aktion.FlipVertical,
-        Zwischenablage.Foto.Werkzeug.BlurTool => Zwischenablage.Foto.Aktion.Share,
-        Zwischenablage.Foto.Werkzeug.BlurToolThick => Zwischenablage.Foto.Aktion.Select,
-        Zwischenablage.Foto.Werkzeug.Pixelate => Zwischenablage.Foto.Aktion.Crop,
-        Zwischenablage.Foto.Werkzeug.PixelateThick => Zwischenablage.Foto.Aktion.SelectAll,
+        Werkzeug.Pen => Aktion.Pen,
+        Werkzeug.Line => Aktion.Line,
+        Werkzeug.Arrow => Aktion.Arrow,
+        Werkzeug.Frame => Aktion.Frame,
+        Werkzeug.FilledRectangle => Aktion.FilledRectangle,
+        Werkzeug.Circle => Aktion.Circle,
+        Werkzeug.Highlighter => Aktion.Highlighter,
+        Werkzeug.MoveSelection => Aktion.MoveSelection,
+        Werkzeug.Undo => Aktion.Undo,
+        Werkzeug.Copy => Aktion.Copy,
+        Werkzeug.Save => Aktion.Save,
+        Werkzeug.Close => Aktion.Close,
+        Werkzeug.OpenWith => Aktion.OpenWith,
+        Werkzeug.Pixelate => Aktion.Pixelate,
+        Werkzeug.Redo => Aktion.Redo,
+        Werkzeug.Pin => Aktion.Pin,
+        Werkzeug.Text => Aktion.Text,
+        Werkzeug.Counter => Aktion.Counter,
+        Werkzeug.Thicker => Aktion.Thicker,
+        Werkzeug.Thinner => Aktion.Thinner,
+        Werkzeug.Invert => Aktion.Invert,
+        Werkzeug.Accept => Aktion.Accept,
         _ => null
     };
 
@@ -1011,11 +1011,11 @@ public sealed class CaptureOverlay : System.Windows.Window
     {
         return activeTool switch
         {
-            Zwischenablage.Foto.Werkzeug.TextTool => Translator.FormatText("Schriftgröße {0}", new object[] { fontSize }),
-            Zwischenablage.Foto.Werkzeug.Eraser => Translator.FormatText("Markerbreite {0}", new object[] { markerSize }),
-            Zwischenablage.Foto.Werkzeug.TextToolThick => Translator.FormatText("Größe {0}", new object[] { counterSize }),
-            Zwischenablage.Foto.Werkzeug.EllipseThick => Translator.FormatText("Pixelgröße {0}", new object[] { pixelSize }),
-            Zwischenablage.Foto.Werkzeug.Brush => Translator.FormatText("Eckenradius {0}", new object[] { cornerRadius }),
+            Werkzeug.Text => Translator.FormatText("Schriftgröße {0}", new object[] { fontSize }),
+            Werkzeug.Highlighter => Translator.FormatText("Markerbreite {0}", new object[] { markerSize }),
+            Werkzeug.Counter => Translator.FormatText("Größe {0}", new object[] { counterSize }),
+            Werkzeug.Pixelate => Translator.FormatText("Pixelgröße {0}", new object[] { pixelSize }),
+            Werkzeug.FilledRectangle => Translator.FormatText("Eckenradius {0}", new object[] { cornerRadius }),
             _ => Translator.FormatText("Strichstärke {0}", new object[] { strokeWidth })
         };
     }
@@ -1051,28 +1051,28 @@ public sealed class CaptureOverlay : System.Windows.Window
         return bgra;
     }
 
-    private static bool IsToolAvailable(Zwischenablage.Foto.Werkzeug o) =>
-        LicenseManager.Plus || o == Zwischenablage.Foto.Werkzeug.EraserThick || (int)o is >= 10 and <= 12;
+    private static bool IsToolAvailable(Werkzeug o) =>
+        LicenseManager.Plus || o == Werkzeug.MoveSelection || (int)o is >= 10 and <= 12;
 
-    private void RunTool(Zwischenablage.Foto.Werkzeug o)
+    private void RunTool(Werkzeug o)
     {
         if (!IsToolAvailable(o)) { ShowHint(Translator.Translate("Nur in Clipstead Plus")); return; }
         switch (o)
         {
-            case Zwischenablage.Foto.Werkzeug.Line:
+            case Werkzeug.Undo:
                 if (textInput is not null) CommitTextInput(true);
                 else if (annotations.Count > 0) { redoStack.Push(annotations[^1]); annotations.RemoveAt(annotations.Count - 1); }
                 break;
-            case Zwischenablage.Foto.Werkzeug.Arrow:
+            case Werkzeug.Redo:
                 if (redoStack.Count > 0) annotations.Add(redoStack.Pop());
                 break;
-            case Zwischenablage.Foto.Werkzeug.BlurTool:
+            case Werkzeug.Thicker:
                 AdjustSize(1);
                 break;
-            case Zwischenablage.Foto.Werkzeug.BlurToolThick:
+            case Werkzeug.Thinner:
                 AdjustSize(-1);
                 break;
-            case Zwischenablage.Foto.Werkzeug.RectangleThick: CancelCapture(); return;
+            case Werkzeug.Close: CancelCapture(); return;
             default:
                 if (selection is null) { ShowHint(Translator.Translate("Erst einen Ausschnitt wählen")); return; }
                 CommitTextInput(false);   // getippter Text kommt mit ins Bild
@@ -1080,22 +1080,22 @@ public sealed class CaptureOverlay : System.Windows.Window
                 finished = true;
                 switch (o)
                 {
-                    case Zwischenablage.Foto.Werkzeug.LineThick:
-                    case Zwischenablage.Foto.Werkzeug.PixelateThick:
+                    case Werkzeug.Copy:
+                    case Werkzeug.Accept:
                         base.Close();
                         app.CopyImageToClipboard(bild, settings);
                         break;
-                    case Zwischenablage.Foto.Werkzeug.Rectangle:
+                    case Werkzeug.Save:
                         hiddenForSave = true;
                         base.Hide();   // verhindert, dass sich das Fenster beim Deaktivieren wieder nach vorn holt
                         app.SaveImageToFile(bild, settings, !settings.OrdnerFest);
                         base.Close();
                         break;
-                    case Zwischenablage.Foto.Werkzeug.Ellipse:
+                    case Werkzeug.OpenWith:
                         base.Close();
                         app.OpenScreenshotInViewer(bild);
                         break;
-                    case Zwischenablage.Foto.Werkzeug.ArrowThick:
+                    case Werkzeug.Pin:
                         var wo = selection.Value;
                         base.Close();
                         new PinnedImageWindow(bild, (int)wo.X + screenBounds.X, (int)wo.Y + screenBounds.Y, accentBrush, settings.AnheftenGlatt).Show();

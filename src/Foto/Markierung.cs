@@ -76,16 +76,16 @@ namespace Annotations {
             //Bildbereich für die aktuelle Rahmen-Geometrie:
             Rect r = GetBounds(false);
             switch (Form) {
-            case Form.Freehand: dc.DrawRoundedRectangle(null, CreatePen(1), r, Radius, Radius); break;                       //Rand: Nur Kontur.
-            case Form.FreehandFilled: dc.DrawRoundedRectangle(new SolidColorBrush(Farbe), null, r, Radius, Radius); break;   //Füllend: Farbe.
-            case Form.Square: dc.DrawEllipse(null, CreatePen(1), new Point(r.X + (r.Width / 2), r.Y + (r.Height / 2)), r.Width / 2, r.Height / 2); break; //runder Rand: Nur Kontur.
-            case Form.SquareFilled:                                                                                   //verpixeln bzw. invertieren:
-            case Form.Circle:
+            case Form.Frame: dc.DrawRoundedRectangle(null, CreatePen(1), r, Radius, Radius); break;                       //Rand: Nur Kontur.
+            case Form.FilledRectangle: dc.DrawRoundedRectangle(new SolidColorBrush(Farbe), null, r, Radius, Radius); break;   //Füllend: Farbe.
+            case Form.Circle: dc.DrawEllipse(null, CreatePen(1), new Point(r.X + (r.Width / 2), r.Y + (r.Height / 2)), r.Width / 2, r.Height / 2); break; //runder Rand: Nur Kontur.
+            case Form.Pixelated:                                                                                   //verpixeln bzw. invertieren:
+            case Form.Inverted:
                 Int32Rect PixelArea = CastToPixelArea(r, src);                                                        // Rahmen in Pixel-Koordinaten umrechnen und begrenzen.
                 if (PixelArea.Width < 1 || PixelArea.Height < 1) return;                                              // nix sichtbares.
                 // Artefakt erstellen:
                 if (cachedImage == null || cachedRect != r) {                                                         // -bei neuer Geometrie...
-                    cachedImage = Form == Form.SquareFilled ? PixelIt(src, PixelArea, Block) : Invert(src, PixelArea); //  Artefakt erstellen.
+                    cachedImage = Form == Form.Pixelated ? PixelIt(src, PixelArea, Block) : Invert(src, PixelArea); //  Artefakt erstellen.
                     cachedRect = r;                                                                                   //  Artefakt-Wiederverwendungseigenschaften aktualisieren.
                 }
                 dc.DrawImage(cachedImage, new Rect(PixelArea.X, PixelArea.Y, PixelArea.Width, PixelArea.Height)); //Artefakt einblenden.
@@ -93,7 +93,7 @@ namespace Annotations {
             }
             if (Nummer > 0) {
                 double sz = Math.Max(12, Staerke * 2 + 9.0);
-                Point p = Form == Form.Square ? new Point(r.X + r.Width / 2 - r.Width / 2 * 0.7071, r.Y + r.Height / 2 - r.Height / 2 * 0.7071) : r.TopLeft; //bei Kreisform: Punkt auf dem Rand bei 45°.
+                Point p = Form == Form.Circle ? new Point(r.X + r.Width / 2 - r.Width / 2 * 0.7071, r.Y + r.Height / 2 - r.Height / 2 * 0.7071) : r.TopLeft; //bei Kreisform: Punkt auf dem Rand bei 45°.
                 NumberMarker.DrawMarker(dc, p, Nummer, Farbe, sz, NummerRand);
             }
         }

@@ -62,18 +62,18 @@ public class EinstellungenTests
         var settings = new Settings(tresor);
 
         Assert.Equal(Settings.DefaultTools, settings.Knoepfe);
-        settings.Knoepfe = [Werkzeug.Rectangle, Werkzeug.Pen, Werkzeug.PixelateThick];
-        Assert.Equal([Werkzeug.Rectangle, Werkzeug.Pen, Werkzeug.PixelateThick], new Settings(tresor).Knoepfe);
+        settings.Knoepfe = [Werkzeug.Save, Werkzeug.Pen, Werkzeug.Accept];
+        Assert.Equal([Werkzeug.Save, Werkzeug.Pen, Werkzeug.Accept], new Settings(tresor).Knoepfe);
         tresor.SetSetting("foto.knoepfe", "1,99,x,-2,11");
-        Assert.Equal([Werkzeug.PenThick, Werkzeug.RectangleThick], settings.Knoepfe);
+        Assert.Equal([Werkzeug.Line, Werkzeug.Close], settings.Knoepfe);
 
-        Assert.Equal("Ctrl+S", settings.GetShortcut(Aktion.SaveAs));
-        Assert.Equal("", settings.GetShortcut(Aktion.Export));
-        settings.SetShortcut(Aktion.SaveAs, "Ctrl+Shift+S");
-        settings.SetShortcut(Aktion.Undo, "");
-        Assert.Equal("Ctrl+Shift+S", settings.GetShortcut(Aktion.SaveAs));
-        Assert.Equal("", settings.GetShortcut(Aktion.Undo));
-        Assert.Equal("Ctrl+C", settings.GetShortcut(Aktion.Save));
+        Assert.Equal("Ctrl+S", settings.GetShortcut(Aktion.Save));
+        Assert.Equal("", settings.GetShortcut(Aktion.Pin));
+        settings.SetShortcut(Aktion.Save, "Ctrl+Shift+S");
+        settings.SetShortcut(Aktion.Pen, "");
+        Assert.Equal("Ctrl+Shift+S", settings.GetShortcut(Aktion.Save));
+        Assert.Equal("", settings.GetShortcut(Aktion.Pen));
+        Assert.Equal("Ctrl+C", settings.GetShortcut(Aktion.Copy));
     }
 
     [Fact]

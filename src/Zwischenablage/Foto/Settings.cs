@@ -8,6 +8,7 @@ using System.Text;
 using System.Windows.Input;
 using System.Windows.Media;
 using Zwischenablage.Daten;
+using Zwischenablage.Foto;
 
 namespace ClipboardApp;
 
@@ -23,7 +24,7 @@ public const string LargePalette = "#000000,#FFFFFF,#808080,#800000,#FF0000,#FF8
 [DllImport("user32.dll", EntryPoint = "MapVirtualKey")]
 private static extern uint MapVirtualKey(uint code, uint mapType);
 // Standardmäßig eingeblendete Werkzeuge, in Standardreihenfolge.
-public static readonly Zwischenablage.Foto.Werkzeug[] DefaultTools = { Zwischenablage.Foto.Werkzeug.Pen, Zwischenablage.Foto.Werkzeug.PenThick, Zwischenablage.Foto.Werkzeug.Marker, Zwischenablage.Foto.Werkzeug.MarkerThick, Zwischenablage.Foto.Werkzeug.Brush, Zwischenablage.Foto.Werkzeug.BrushThick, Zwischenablage.Foto.Werkzeug.Eraser, Zwischenablage.Foto.Werkzeug.TextTool, Zwischenablage.Foto.Werkzeug.EllipseThick, Zwischenablage.Foto.Werkzeug.TextToolThick, Zwischenablage.Foto.Werkzeug.EraserThick, Zwischenablage.Foto.Werkzeug.Line, Zwischenablage.Foto.Werkzeug.Arrow, Zwischenablage.Foto.Werkzeug.LineThick, Zwischenablage.Foto.Werkzeug.Rectangle, Zwischenablage.Foto.Werkzeug.RectangleThick, Zwischenablage.Foto.Werkzeug.Ellipse, Zwischenablage.Foto.Werkzeug.ArrowThick };
+public static readonly Werkzeug[] DefaultTools = { Werkzeug.Pen, Werkzeug.Line, Werkzeug.Arrow, Werkzeug.Frame, Werkzeug.FilledRectangle, Werkzeug.Circle, Werkzeug.Highlighter, Werkzeug.Text, Werkzeug.Pixelate, Werkzeug.Counter, Werkzeug.MoveSelection, Werkzeug.Undo, Werkzeug.Redo, Werkzeug.Copy, Werkzeug.Save, Werkzeug.Close, Werkzeug.OpenWith, Werkzeug.Pin };
 
 public Settings(EncryptedHistoryDb database)
 {
@@ -418,7 +419,7 @@ public bool AnheftenGlatt
 }
 
 // Eingeblendete Knöpfe.
-public Zwischenablage.Foto.Werkzeug[] Knoepfe
+public Werkzeug[] Knoepfe
 {
     get
     {
@@ -430,146 +431,146 @@ public Zwischenablage.Foto.Werkzeug[] Knoepfe
         return text.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(
             (string s) => int.TryParse(s, out var n) ? n : -1
         ).Where(
-            (int n) => Enum.IsDefined(typeof(Zwischenablage.Foto.Werkzeug), n)
+            (int n) => Enum.IsDefined(typeof(Werkzeug), n)
         ).Select(
-            (int n) => (Zwischenablage.Foto.Werkzeug)n
+            (int n) => (Werkzeug)n
         ).ToArray();
     }
     set
     {
-        Set("knoepfe", string.Join(",", value.Select((Zwischenablage.Foto.Werkzeug w) => (int)w)));
+        Set("knoepfe", string.Join(",", value.Select((Werkzeug w) => (int)w)));
     }
 }
 
 // Vorbelegung der Tastenkürzel.
-public static readonly Dictionary<Zwischenablage.Foto.Aktion, string> DefaultShortcuts =
-    new Dictionary<Zwischenablage.Foto.Aktion, string>
+public static readonly Dictionary<Aktion, string> DefaultShortcuts =
+    new Dictionary<Aktion, string>
 {
     {
-        Zwischenablage.Foto.Aktion.Copy, "A"
+        Aktion.Arrow, "A"
     },
     {
-        Zwischenablage.Foto.Aktion.Deselect, "Ctrl+Backspace"
+        Aktion.Cancel, "Ctrl+Backspace"
     },
     {
-        Zwischenablage.Foto.Aktion.Delete, "C"
+        Aktion.Circle, "C"
     },
     {
-        Zwischenablage.Foto.Aktion.FlipVertical, ""
+        Aktion.Counter, ""
     },
     {
-        Zwischenablage.Foto.Aktion.Group, "Ctrl+Return"
+        Aktion.FinishTool, "Ctrl+Return"
     },
     {
-        Zwischenablage.Foto.Aktion.Save, "Ctrl+C"
+        Aktion.Copy, "Ctrl+C"
     },
     {
-        Zwischenablage.Foto.Aktion.Redo, "D"
+        Aktion.Line, "D"
     },
     {
-        Zwischenablage.Foto.Aktion.Open, "Ctrl+Q"
+        Aktion.Close, "Ctrl+Q"
     },
     {
-        Zwischenablage.Foto.Aktion.SelectAll, "Return"
+        Aktion.Accept, "Return"
     },
     {
-        Zwischenablage.Foto.Aktion.Rotate, "M"
+        Aktion.Highlighter, "M"
     },
     {
-        Zwischenablage.Foto.Aktion.Resize, "Ctrl+M"
+        Aktion.MoveSelection, "Ctrl+M"
     },
     {
-        Zwischenablage.Foto.Aktion.Unlock, "Down"
+        Aktion.MoveDown, "Down"
     },
     {
-        Zwischenablage.Foto.Aktion.Duplicate, "Left"
+        Aktion.MoveLeft, "Left"
     },
     {
-        Zwischenablage.Foto.Aktion.Align, "Right"
+        Aktion.MoveRight, "Right"
     },
     {
-        Zwischenablage.Foto.Aktion.Lock, "Up"
+        Aktion.MoveUp, "Up"
     },
     {
-        Zwischenablage.Foto.Aktion.Print, "Ctrl+O"
+        Aktion.OpenWith, "Ctrl+O"
     },
     {
-        Zwischenablage.Foto.Aktion.Undo, "P"
+        Aktion.Pen, "P"
     },
     {
-        Zwischenablage.Foto.Aktion.Export, ""
+        Aktion.Pin, ""
     },
     {
-        Zwischenablage.Foto.Aktion.FlipHorizontal, "B"
+        Aktion.Pixelate, "B"
     },
     {
-        Zwischenablage.Foto.Aktion.Paste, "R"
+        Aktion.FilledRectangle, "R"
     },
     {
-        Zwischenablage.Foto.Aktion.ZoomReset, "Ctrl+Shift+Z"
+        Aktion.Redo, "Ctrl+Shift+Z"
     },
     {
-        Zwischenablage.Foto.Aktion.Grayscale, "Shift+Down"
+        Aktion.GrowDown, "Shift+Down"
     },
     {
-        Zwischenablage.Foto.Aktion.Sepia, "Shift+Left"
+        Aktion.GrowLeft, "Shift+Left"
     },
     {
-        Zwischenablage.Foto.Aktion.Brighten, "Shift+Right"
+        Aktion.GrowRight, "Shift+Right"
     },
     {
-        Zwischenablage.Foto.Aktion.Invert, "Shift+Up"
+        Aktion.GrowUp, "Shift+Up"
     },
     {
-        Zwischenablage.Foto.Aktion.Sharpen, "Ctrl+Shift+Down"
+        Aktion.Shorter, "Ctrl+Shift+Down"
     },
     {
-        Zwischenablage.Foto.Aktion.Blur, "Ctrl+Shift+Left"
+        Aktion.Narrower, "Ctrl+Shift+Left"
     },
     {
-        Zwischenablage.Foto.Aktion.Clear, "Ctrl+Shift+Right"
+        Aktion.Wider, "Ctrl+Shift+Right"
     },
     {
-        Zwischenablage.Foto.Aktion.Darken, "Ctrl+Shift+Up"
+        Aktion.Taller, "Ctrl+Shift+Up"
     },
     {
-        Zwischenablage.Foto.Aktion.SaveAs, "Ctrl+S"
+        Aktion.Save, "Ctrl+S"
     },
     {
-        Zwischenablage.Foto.Aktion.Cut, "S"
+        Aktion.Frame, "S"
     },
     {
-        Zwischenablage.Foto.Aktion.Ungroup, "Ctrl+A"
+        Aktion.SelectAll, "Ctrl+A"
     },
     {
-        Zwischenablage.Foto.Aktion.RotateBack, "T"
+        Aktion.Text, "T"
     },
     {
-        Zwischenablage.Foto.Aktion.Front, "Space"
+        Aktion.ToggleSidebar, "Space"
     },
     {
-        Zwischenablage.Foto.Aktion.Back, "G"
+        Aktion.PickColor, "G"
     },
     {
-        Zwischenablage.Foto.Aktion.Zoom, "Ctrl+Z"
+        Aktion.Undo, "Ctrl+Z"
     },
     {
-        Zwischenablage.Foto.Aktion.Crop, ""
+        Aktion.Invert, ""
     },
     {
-        Zwischenablage.Foto.Aktion.Share, ""
+        Aktion.Thicker, ""
     },
     {
-        Zwischenablage.Foto.Aktion.Select, ""
+        Aktion.Thinner, ""
     }
 };
 
-public string GetShortcut(Zwischenablage.Foto.Aktion action)
+public string GetShortcut(Aktion action)
 {
     return db.GetSetting("foto.kuerzel." + (int)action) ?? (DefaultShortcuts.TryGetValue(action, out var value) ? value : "");
 }
 
-public void SetShortcut(Zwischenablage.Foto.Aktion action, string shortcut)
+public void SetShortcut(Aktion action, string shortcut)
 {
     Set("kuerzel." + (int)action, shortcut);
 }

@@ -4,21 +4,21 @@ namespace Zwischenablage.Foto;
 /// ohne Plus stehen Auswahl verschieben und die Zahlen 10 bis 12 (Speichern, Schließen, Öffnen mit) offen.</summary>
 public enum Werkzeug
 {
-    Pen, PenThick, Marker, MarkerThick, Brush, BrushThick, Eraser, EraserThick, TextTool, TextToolThick,
-    Rectangle, RectangleThick, Ellipse, EllipseThick, Line, LineThick, Arrow, ArrowThick,
-    BlurTool, BlurToolThick, Pixelate, PixelateThick,
+    Pen, Line, Arrow, Frame, FilledRectangle, Circle, Highlighter, MoveSelection, Text, Counter,
+    Save, Close, OpenWith, Pixelate, Undo, Copy, Redo, Pin,
+    Thicker, Thinner, Invert, Accept,
 }
 
 /// <summary>Tasten-Funktionen des Bildeditors, Bezeichnungen in <c>MenuLabels.ActionLabels</c>.</summary>
 public enum Aktion
 {
-    Undo, Redo, Copy, Cut, Paste, Delete, Rotate, RotateBack, FlipHorizontal, FlipVertical, Crop, Resize,
-    Zoom, ZoomReset, Save, SaveAs, Open, Print, Export, Share, Select, SelectAll, Deselect, Group, Ungroup,
-    Front, Back, Lock, Unlock, Duplicate, Align, Invert, Grayscale, Sepia, Brighten, Darken, Sharpen, Blur, Clear,
+    Pen, Line, Arrow, Frame, FilledRectangle, Circle, Highlighter, Text, Pixelate, Counter, Invert, MoveSelection,
+    Undo, Redo, Copy, Save, Close, OpenWith, Pin, Thicker, Thinner, Accept, Cancel, FinishTool, SelectAll,
+    ToggleSidebar, PickColor, MoveUp, MoveDown, MoveLeft, MoveRight, GrowUp, GrowDown, GrowLeft, GrowRight, Taller, Shorter, Narrower, Wider,
 }
 
 /// <summary>Art einer Rahmen-Markierung: Rahmen, gefülltes Rechteck, Kreis, verpixelt, Farben umgekehrt.</summary>
 public enum Form
 {
-    Freehand, FreehandFilled, Square, SquareFilled, Circle,
+    Frame, FilledRectangle, Circle, Pixelated, Inverted,
 }

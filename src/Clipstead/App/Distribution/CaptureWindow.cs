@@ -39,8 +39,8 @@ public sealed class CaptureWindow : Window
     private readonly Border sidebar;
     private readonly StackPanel sidebarPanel = new StackPanel();
 
-    private readonly Dictionary<(Key, ModifierKeys), Zwischenablage.Foto.Aktion> shortcuts = new();
-    private readonly Dictionary<Zwischenablage.Foto.Werkzeug, Button> toolButtons = new();
+    private readonly Dictionary<(Key, ModifierKeys), Aktion> shortcuts = new();
+    private readonly Dictionary<Werkzeug, Button> toolButtons = new();
 
     /// <summary>Die fertigen Malungen.</summary>
     private readonly List<AnnotationBase> annotations = new();
@@ -57,7 +57,7 @@ public sealed class CaptureWindow : Window
     private Rect? selection;
     private AnnotationBase? currentAnnotation;
 
-    private Zwischenablage.Foto.Werkzeug? currentTool;
+    private Werkzeug? currentTool;
     private System.Windows.Media.Color drawColor;
 
     private int strokeWidth;
@@ -122,7 +122,7 @@ public sealed class CaptureWindow : Window
         dimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)options.Deckkraft, (byte)0, (byte)0, (byte)0));
         dimBrush.Freeze();
 
-        foreach (Zwischenablage.Foto.Aktion action in Enum.GetValues(typeof(Zwischenablage.Foto.Aktion)))
+        foreach (Aktion action in Enum.GetValues(typeof(Aktion)))
         {
             (Key, ModifierKeys)? keys = Settings.ParseHotkey(options.GetShortcut(action));
             if (keys.HasValue) shortcuts[keys.GetValueOrDefault()] = action;
@@ -223,12 +223,12 @@ public sealed class CaptureWindow : Window
         return new Rect(0, 0, bounds.Width, bounds.Height);
     }
 
-    private bool IsDrawingTool(Zwischenablage.Foto.Werkzeug? tool)
+    private bool IsDrawingTool(Werkzeug? tool)
     {
-        if (tool is Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or
-            Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or
-            Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextTool or
-            Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate)
+        if (tool is Werkzeug.Pen or Werkzeug.Line or Werkzeug.Arrow or
+            Werkzeug.Frame or Werkzeug.FilledRectangle or Werkzeug.Circle or
+            Werkzeug.Highlighter or Werkzeug.Pixelate or Werkzeug.Text or
+            Werkzeug.Counter or Werkzeug.Invert)
             return true;
 
         return false;
@@ -459,7 +459,7 @@ public sealed class CaptureWindow : Window
 
         if (e.ClickCount == 2 && selection is { } current && current.Contains(position) && currentTool == null && options.DoppelklickKopiert)
         {
-            RunCommand(Zwischenablage.Foto.Werkzeug.LineThick);
+            RunCommand(Werkzeug.Copy);
             return;
         }
 
@@ -470,7 +470,7 @@ public sealed class CaptureWindow : Window
             if (activeHandle >= 0) { dragMode = DragMode.Resizing; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
             if (IsDrawingTool(currentTool)) { StartAnnotation(position); return; }
 
-            if (rect.Contains(position) || currentTool == Zwischenablage.Foto.Werkzeug.EraserThick) { dragMode = DragMode.Moving; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
+            if (rect.Contains(position) || currentTool == Werkzeug.MoveSelection) { dragMode = DragMode.Moving; dragStart = position; dragStartRect = rect; SetToolbarVisible(false); return; }
             if (annotations.Count > 0) return;
         }
 
@@ -486,21 +486,21 @@ public sealed class CaptureWindow : Window
     {
         redoStack.Clear();
 
-        if (currentTool == Zwischenablage.Foto.Werkzeug.TextTool) { StartTextInput(position); return; }
+        if (currentTool == Werkzeug.Text) { StartTextInput(position); return; }
 
         dragMode = DragMode.Drawing;
         currentAnnotation = currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pen => new FreehandStroke(position) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.PenThick => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth },
-            Zwischenablage.Foto.Werkzeug.Marker => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
-            Zwischenablage.Foto.Werkzeug.Eraser => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
-            Zwischenablage.Foto.Werkzeug.MarkerThick => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Freehand, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.Brush => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.FreehandFilled, Radius = cornerRadius * 2 },
-            Zwischenablage.Foto.Werkzeug.BrushThick => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Zwischenablage.Foto.Form.Square },
-            Zwischenablage.Foto.Werkzeug.EllipseThick => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.SquareFilled, Block = Math.Max(3, pixelSize * 5) },
-            Zwischenablage.Foto.Werkzeug.Pixelate => new ShapeAnnotation(position) { Form = Zwischenablage.Foto.Form.Circle },
-            Zwischenablage.Foto.Werkzeug.TextToolThick => new NumberMarker(position) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = options.ZaehlerRand },
+            Werkzeug.Pen => new FreehandStroke(position) { Farbe = drawColor, Staerke = strokeWidth },
+            Werkzeug.Line => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth },
+            Werkzeug.Arrow => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, MitPfeil = true },
+            Werkzeug.Highlighter => new ArrowAnnotation(position) { Farbe = drawColor, Staerke = markerSize * 3, Marker = true },
+            Werkzeug.Frame => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.Frame, Radius = cornerRadius * 2 },
+            Werkzeug.FilledRectangle => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.FilledRectangle, Radius = cornerRadius * 2 },
+            Werkzeug.Circle => new ShapeAnnotation(position) { Farbe = drawColor, Staerke = strokeWidth, Form = Form.Circle },
+            Werkzeug.Pixelate => new ShapeAnnotation(position) { Form = Form.Pixelated, Block = Math.Max(3, pixelSize * 5) },
+            Werkzeug.Invert => new ShapeAnnotation(position) { Form = Form.Inverted },
+            Werkzeug.Counter => new NumberMarker(position) { Farbe = drawColor, Wert = NextNumber(), Groesse = counterSize, Rand = options.ZaehlerRand },
             _ => null,
         };
 
@@ -574,7 +574,7 @@ public sealed class CaptureWindow : Window
             if (!tooSmall)
             {
                 if (currentAnnotation is ShapeAnnotation shape
-                    && shape.Form is Zwischenablage.Foto.Form.Freehand or Zwischenablage.Foto.Form.FreehandFilled or Zwischenablage.Foto.Form.Square
+                    && shape.Form is Form.Frame or Form.FilledRectangle or Form.Circle
                     && options.FormenNummerieren)
                     shape.Nummer = NextNumber();
 
@@ -601,7 +601,7 @@ public sealed class CaptureWindow : Window
             }
         }
 
-        if (finishedMode == DragMode.Selecting && selection is { } picked && picked.Width >= 3 && picked.Height >= 3 && currentTool == null && License.Plus) currentTool = Zwischenablage.Foto.Werkzeug.MarkerThick;
+        if (finishedMode == DragMode.Selecting && selection is { } picked && picked.Width >= 3 && picked.Height >= 3 && currentTool == null && License.Plus) currentTool = Werkzeug.Frame;
 
         BuildToolbar();
         canvasView.Cursor = GetCursor(mousePosition);
@@ -649,35 +649,35 @@ public sealed class CaptureWindow : Window
 
         switch (currentTool)
         {
-            case Zwischenablage.Foto.Werkzeug.TextTool:
+            case Werkzeug.Text:
                 textSize = Math.Clamp(textSize + step * 2, 6, 200);
                 message = Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize });
 
                 if (textInput != null) textInput.FontSize = textSize / dpiScale;
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Eraser:
+            case Werkzeug.Highlighter:
                 markerSize = Math.Clamp(markerSize + step, 1, 100);
                 message = Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.TextToolThick:
+            case Werkzeug.Counter:
                 counterSize = Math.Clamp(counterSize + step, 1, 20);
                 message = Localizer.TranslateFormat("Größe {0}", new object[] { counterSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.EllipseThick:
+            case Werkzeug.Pixelate:
                 pixelSize = Math.Clamp(pixelSize + step, 1, 50);
                 message = Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Brush:
+            case Werkzeug.FilledRectangle:
                 cornerRadius = Math.Clamp(cornerRadius + step, 0, 50);
                 message = Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius });
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Arrow:
-            case Zwischenablage.Foto.Werkzeug.ArrowThick:
+            case Werkzeug.Redo:
+            case Werkzeug.Pin:
             default:
                 strokeWidth = Math.Clamp(strokeWidth + step, 1, 100);
                 message = Localizer.TranslateFormat("Strichstärke {0}", new object[] { strokeWidth });
@@ -781,9 +781,9 @@ public sealed class CaptureWindow : Window
             };
 
         if (IsDrawingTool(currentTool))
-            return currentTool == Zwischenablage.Foto.Werkzeug.TextTool ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
+            return currentTool == Werkzeug.Text ? System.Windows.Input.Cursors.IBeam : System.Windows.Input.Cursors.Cross;
 
-        return rect.Contains(point) || currentTool == Zwischenablage.Foto.Werkzeug.EraserThick ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Cross;
+        return rect.Contains(point) || currentTool == Werkzeug.MoveSelection ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Cross;
     }
 
     // ---------------------------------------------------------------- Text hinschreiben
@@ -842,7 +842,7 @@ public sealed class CaptureWindow : Window
         {
             if (key == Key.Escape) { CommitTextInput(true); e.Handled = true; return; }
 
-            if (shortcuts.TryGetValue((key, modifiers), out Zwischenablage.Foto.Aktion pending) && pending == Zwischenablage.Foto.Aktion.Group)
+            if (shortcuts.TryGetValue((key, modifiers), out Aktion pending) && pending == Aktion.FinishTool)
             {
                 CommitTextInput(false);
                 e.Handled = true;
@@ -879,7 +879,7 @@ public sealed class CaptureWindow : Window
 
             if (annotations.Count > 0)
             {
-                RunCommand(Zwischenablage.Foto.Werkzeug.Line);
+                RunCommand(Werkzeug.Undo);
                 ShowToast(Localizer.Translate("Letzter Schritt entfernt"));
                 return;
             }
@@ -888,56 +888,56 @@ public sealed class CaptureWindow : Window
             return;
         }
 
-        if (!shortcuts.TryGetValue((key, modifiers), out Zwischenablage.Foto.Aktion action))
+        if (!shortcuts.TryGetValue((key, modifiers), out Aktion action))
             return;
 
         e.Handled = true;
         Execute(action);
     }
 
-    private void Execute(Zwischenablage.Foto.Aktion action)
+    private void Execute(Aktion action)
     {
         switch (action)
         {
-            case Zwischenablage.Foto.Aktion.Undo: SelectTool(Zwischenablage.Foto.Werkzeug.Pen); break;
-            case Zwischenablage.Foto.Aktion.Redo: SelectTool(Zwischenablage.Foto.Werkzeug.PenThick); break;
-            case Zwischenablage.Foto.Aktion.Copy: SelectTool(Zwischenablage.Foto.Werkzeug.Marker); break;
-            case Zwischenablage.Foto.Aktion.Cut: SelectTool(Zwischenablage.Foto.Werkzeug.MarkerThick); break;
-            case Zwischenablage.Foto.Aktion.Paste: SelectTool(Zwischenablage.Foto.Werkzeug.Brush); break;
-            case Zwischenablage.Foto.Aktion.Delete: SelectTool(Zwischenablage.Foto.Werkzeug.BrushThick); break;
-            case Zwischenablage.Foto.Aktion.Rotate: SelectTool(Zwischenablage.Foto.Werkzeug.Eraser); break;
-            case Zwischenablage.Foto.Aktion.RotateBack: SelectTool(Zwischenablage.Foto.Werkzeug.TextTool); break;
-            case Zwischenablage.Foto.Aktion.FlipHorizontal: SelectTool(Zwischenablage.Foto.Werkzeug.EllipseThick); break;
-            case Zwischenablage.Foto.Aktion.FlipVertical: SelectTool(Zwischenablage.Foto.Werkzeug.TextToolThick); break;
-            case Zwischenablage.Foto.Aktion.Crop: SelectTool(Zwischenablage.Foto.Werkzeug.Pixelate); break;
-            case Zwischenablage.Foto.Aktion.Resize: SelectTool(Zwischenablage.Foto.Werkzeug.EraserThick); break;
-            case Zwischenablage.Foto.Aktion.Zoom: RunCommand(Zwischenablage.Foto.Werkzeug.Line); break;
-            case Zwischenablage.Foto.Aktion.ZoomReset: RunCommand(Zwischenablage.Foto.Werkzeug.Arrow); break;
-            case Zwischenablage.Foto.Aktion.Save: RunCommand(Zwischenablage.Foto.Werkzeug.LineThick); break;
-            case Zwischenablage.Foto.Aktion.SaveAs: RunCommand(Zwischenablage.Foto.Werkzeug.Rectangle); break;
-            case Zwischenablage.Foto.Aktion.Open:
-            case Zwischenablage.Foto.Aktion.Deselect: Cancel(); break;
-            case Zwischenablage.Foto.Aktion.Print: RunCommand(Zwischenablage.Foto.Werkzeug.Ellipse); break;
-            case Zwischenablage.Foto.Aktion.Export: RunCommand(Zwischenablage.Foto.Werkzeug.ArrowThick); break;
-            case Zwischenablage.Foto.Aktion.Share: ChangeSize(1); break;
-            case Zwischenablage.Foto.Aktion.Select: ChangeSize(-1); break;
-            case Zwischenablage.Foto.Aktion.SelectAll: RunCommand(Zwischenablage.Foto.Werkzeug.PixelateThick); break;
-            case Zwischenablage.Foto.Aktion.Group: SelectTool(null); break;
-            case Zwischenablage.Foto.Aktion.Ungroup: selection = new Rect(0, 0, bounds.Width, bounds.Height); BuildToolbar(); break;
-            case Zwischenablage.Foto.Aktion.Front: ToggleSidebar(); break;
-            case Zwischenablage.Foto.Aktion.Back: drawColor = GetPixelColor((int)mousePosition.X, (int)mousePosition.Y); ShowToast(Localizer.TranslateFormat("Farbe {0}", new object[] { Settings.ToHex(drawColor) })); BuildSidebar(); break;
-            case Zwischenablage.Foto.Aktion.Lock: NudgeSelection(0, -1, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Unlock: NudgeSelection(0, 1, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Duplicate: NudgeSelection(-1, 0, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Align: NudgeSelection(1, 0, 0, 0); break;
-            case Zwischenablage.Foto.Aktion.Invert: NudgeSelection(0, -1, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Grayscale: NudgeSelection(0, 0, 0, 1); break;
-            case Zwischenablage.Foto.Aktion.Sepia: NudgeSelection(-1, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.Brighten: NudgeSelection(0, 0, 1, 0); break;
-            case Zwischenablage.Foto.Aktion.Darken: NudgeSelection(0, -1, 0, 2); break;
-            case Zwischenablage.Foto.Aktion.Sharpen: NudgeSelection(0, 1, 0, -2); break;
-            case Zwischenablage.Foto.Aktion.Blur: NudgeSelection(1, 0, -2, 0); break;
-            case Zwischenablage.Foto.Aktion.Clear: NudgeSelection(-1, 0, 2, 0); break;
+            case Aktion.Pen: SelectTool(Werkzeug.Pen); break;
+            case Aktion.Line: SelectTool(Werkzeug.Line); break;
+            case Aktion.Arrow: SelectTool(Werkzeug.Arrow); break;
+            case Aktion.Frame: SelectTool(Werkzeug.Frame); break;
+            case Aktion.FilledRectangle: SelectTool(Werkzeug.FilledRectangle); break;
+            case Aktion.Circle: SelectTool(Werkzeug.Circle); break;
+            case Aktion.Highlighter: SelectTool(Werkzeug.Highlighter); break;
+            case Aktion.Text: SelectTool(Werkzeug.Text); break;
+            case Aktion.Pixelate: SelectTool(Werkzeug.Pixelate); break;
+            case Aktion.Counter: SelectTool(Werkzeug.Counter); break;
+            case Aktion.Invert: SelectTool(Werkzeug.Invert); break;
+            case Aktion.MoveSelection: SelectTool(Werkzeug.MoveSelection); break;
+            case Aktion.Undo: RunCommand(Werkzeug.Undo); break;
+            case Aktion.Redo: RunCommand(Werkzeug.Redo); break;
+            case Aktion.Copy: RunCommand(Werkzeug.Copy); break;
+            case Aktion.Save: RunCommand(Werkzeug.Save); break;
+            case Aktion.Close:
+            case Aktion.Cancel: Cancel(); break;
+            case Aktion.OpenWith: RunCommand(Werkzeug.OpenWith); break;
+            case Aktion.Pin: RunCommand(Werkzeug.Pin); break;
+            case Aktion.Thicker: ChangeSize(1); break;
+            case Aktion.Thinner: ChangeSize(-1); break;
+            case Aktion.Accept: RunCommand(Werkzeug.Accept); break;
+            case Aktion.FinishTool: SelectTool(null); break;
+            case Aktion.SelectAll: selection = new Rect(0, 0, bounds.Width, bounds.Height); BuildToolbar(); break;
+            case Aktion.ToggleSidebar: ToggleSidebar(); break;
+            case Aktion.PickColor: drawColor = GetPixelColor((int)mousePosition.X, (int)mousePosition.Y); ShowToast(Localizer.TranslateFormat("Farbe {0}", new object[] { Settings.ToHex(drawColor) })); BuildSidebar(); break;
+            case Aktion.MoveUp: NudgeSelection(0, -1, 0, 0); break;
+            case Aktion.MoveDown: NudgeSelection(0, 1, 0, 0); break;
+            case Aktion.MoveLeft: NudgeSelection(-1, 0, 0, 0); break;
+            case Aktion.MoveRight: NudgeSelection(1, 0, 0, 0); break;
+            case Aktion.GrowUp: NudgeSelection(0, -1, 0, 1); break;
+            case Aktion.GrowDown: NudgeSelection(0, 0, 0, 1); break;
+            case Aktion.GrowLeft: NudgeSelection(-1, 0, 1, 0); break;
+            case Aktion.GrowRight: NudgeSelection(0, 0, 1, 0); break;
+            case Aktion.Taller: NudgeSelection(0, -1, 0, 2); break;
+            case Aktion.Shorter: NudgeSelection(0, 1, 0, -2); break;
+            case Aktion.Narrower: NudgeSelection(1, 0, -2, 0); break;
+            case Aktion.Wider: NudgeSelection(-1, 0, 2, 0); break;
         }
 
         canvasView.InvalidateVisual();
@@ -954,7 +954,7 @@ public sealed class CaptureWindow : Window
         BuildToolbar();
     }
 
-    private void SelectTool(Zwischenablage.Foto.Werkzeug? tool)
+    private void SelectTool(Werkzeug? tool)
     {
         if (tool is { } requested && !IsToolAvailable(requested))
         {
@@ -965,9 +965,9 @@ public sealed class CaptureWindow : Window
         if (textInput != null) CommitTextInput(false);
         currentTool = currentTool == tool ? null : tool;
 
-        foreach (KeyValuePair<Zwischenablage.Foto.Werkzeug, Button> entry in toolButtons)
+        foreach (KeyValuePair<Werkzeug, Button> entry in toolButtons)
         {
-            Zwischenablage.Foto.Werkzeug buttonTool = entry.Key;
+            Werkzeug buttonTool = entry.Key;
             Button button = entry.Value;
             button.Background = buttonTool == currentTool ? accentBrush : Brushes.Transparent;
             button.Foreground = buttonTool == currentTool ? Brushes.White : iconBrush;
@@ -985,13 +985,13 @@ public sealed class CaptureWindow : Window
         return brush;
     }
 
-    private static int GetToolGroup(Zwischenablage.Foto.Werkzeug tool)
+    private static int GetToolGroup(Werkzeug tool)
     {
         return tool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pen or Zwischenablage.Foto.Werkzeug.PenThick or Zwischenablage.Foto.Werkzeug.Marker or Zwischenablage.Foto.Werkzeug.Eraser or Zwischenablage.Foto.Werkzeug.TextTool => 0,
-            Zwischenablage.Foto.Werkzeug.MarkerThick or Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.BrushThick or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextToolThick or Zwischenablage.Foto.Werkzeug.Pixelate => 1,
-            Zwischenablage.Foto.Werkzeug.EraserThick or Zwischenablage.Foto.Werkzeug.Line or Zwischenablage.Foto.Werkzeug.Arrow or Zwischenablage.Foto.Werkzeug.BlurTool or Zwischenablage.Foto.Werkzeug.BlurToolThick => 2,
+            Werkzeug.Pen or Werkzeug.Line or Werkzeug.Arrow or Werkzeug.Highlighter or Werkzeug.Text => 0,
+            Werkzeug.Frame or Werkzeug.FilledRectangle or Werkzeug.Circle or Werkzeug.Pixelate or Werkzeug.Counter or Werkzeug.Invert => 1,
+            Werkzeug.MoveSelection or Werkzeug.Undo or Werkzeug.Redo or Werkzeug.Thicker or Werkzeug.Thinner => 2,
             _ => 3,
         };
     }
@@ -1027,7 +1027,7 @@ public sealed class CaptureWindow : Window
         var panel = new WrapPanel { MaxWidth = screen.Width / scale - 40 };
         int lastGroup = -1;
 
-        foreach (Zwischenablage.Foto.Werkzeug tool in options.Knoepfe.OrderBy(GetToolGroup))
+        foreach (Werkzeug tool in options.Knoepfe.OrderBy(GetToolGroup))
         {
             int group = GetToolGroup(tool);
 
@@ -1138,9 +1138,9 @@ public sealed class CaptureWindow : Window
         return template;
     }
 
-    private Button CreateToolButton(Zwischenablage.Foto.Werkzeug tool)
+    private Button CreateToolButton(Werkzeug tool)
     {
-        Zwischenablage.Foto.Aktion? action = GetAction(tool);
+        Aktion? action = GetAction(tool);
         string shortcut = action.HasValue ? options.GetShortcut(action.Value) : "";
         bool active = tool == currentTool;
 
@@ -1163,7 +1163,7 @@ public sealed class CaptureWindow : Window
         button.Content = icon;
         button.Click += delegate
         {
-            if (IsDrawingTool(tool) || tool == Zwischenablage.Foto.Werkzeug.EraserThick)
+            if (IsDrawingTool(tool) || tool == Werkzeug.MoveSelection)
                 SelectTool(tool);
             else
                 RunCommand(tool);
@@ -1218,32 +1218,32 @@ public sealed class CaptureWindow : Window
     }
 
     /// <summary>Zu welcher Aktion ein Werkzeug gehört – für den ausgeschriebenen Tastendruck.</summary>
-    private static Zwischenablage.Foto.Aktion? GetAction(Zwischenablage.Foto.Werkzeug tool)
+    private static Aktion? GetAction(Werkzeug tool)
     {
         return tool switch
         {
-            Zwischenablage.Foto.Werkzeug.Pen => Zwischenablage.Foto.Aktion.Undo,
-            Zwischenablage.Foto.Werkzeug.PenThick => Zwischenablage.Foto.Aktion.Redo,
-            Zwischenablage.Foto.Werkzeug.Marker => Zwischenablage.Foto.Aktion.Copy,
-            Zwischenablage.Foto.Werkzeug.MarkerThick => Zwischenablage.Foto.Aktion.Cut,
-            Zwischenablage.Foto.Werkzeug.Brush => Zwischenablage.Foto.Aktion.Paste,
-            Zwischenablage.Foto.Werkzeug.BrushThick => Zwischenablage.Foto.Aktion.Delete,
-            Zwischenablage.Foto.Werkzeug.Eraser => Zwischenablage.Foto.Aktion.Rotate,
-            Zwischenablage.Foto.Werkzeug.EraserThick => Zwischenablage.Foto.Aktion.Resize,
-            Zwischenablage.Foto.Werkzeug.Line => Zwischenablage.Foto.Aktion.Zoom,
-            Zwischenablage.Foto.Werkzeug.LineThick => Zwischenablage.Foto.Aktion.Save,
-            Zwischenablage.Foto.Werkzeug.Rectangle => Zwischenablage.Foto.Aktion.SaveAs,
-            Zwischenablage.Foto.Werkzeug.RectangleThick => Zwischenablage.Foto.Aktion.Open,
-            Zwischenablage.Foto.Werkzeug.Ellipse => Zwischenablage.Foto.Aktion.Print,
-            Zwischenablage.Foto.Werkzeug.EllipseThick => Zwischenablage.Foto.Aktion.FlipHorizontal,
-            Zwischenablage.Foto.Werkzeug.Arrow => Zwischenablage.Foto.Aktion.ZoomReset,
-            Zwischenablage.Foto.Werkzeug.ArrowThick => Zwischenablage.Foto.Aktion.Export,
-            Zwischenablage.Foto.Werkzeug.TextTool => Zwischenablage.Foto.Aktion.RotateBack,
-            Zwischenablage.Foto.Werkzeug.TextToolThick => Zwischenablage.Foto.Aktion.FlipVertical,
-            Zwischenablage.Foto.Werkzeug.BlurTool => Zwischenablage.Foto.Aktion.Share,
-            Zwischenablage.Foto.Werkzeug.BlurToolThick => Zwischenablage.Foto.Aktion.Select,
-            Zwischenablage.Foto.Werkzeug.Pixelate => Zwischenablage.Foto.Aktion.Crop,
-            Zwischenablage.Foto.Werkzeug.PixelateThick => Zwischenablage.Foto.Aktion.SelectAll,
+            Werkzeug.Pen => Aktion.Pen,
+            Werkzeug.Line => Aktion.Line,
+            Werkzeug.Arrow => Aktion.Arrow,
+            Werkzeug.Frame => Aktion.Frame,
+            Werkzeug.FilledRectangle => Aktion.FilledRectangle,
+            Werkzeug.Circle => Aktion.Circle,
+            Werkzeug.Highlighter => Aktion.Highlighter,
+            Werkzeug.MoveSelection => Aktion.MoveSelection,
+            Werkzeug.Undo => Aktion.Undo,
+            Werkzeug.Copy => Aktion.Copy,
+            Werkzeug.Save => Aktion.Save,
+            Werkzeug.Close => Aktion.Close,
+            Werkzeug.OpenWith => Aktion.OpenWith,
+            Werkzeug.Pixelate => Aktion.Pixelate,
+            Werkzeug.Redo => Aktion.Redo,
+            Werkzeug.Pin => Aktion.Pin,
+            Werkzeug.Text => Aktion.Text,
+            Werkzeug.Counter => Aktion.Counter,
+            Werkzeug.Thicker => Aktion.Thicker,
+            Werkzeug.Thinner => Aktion.Thinner,
+            Werkzeug.Invert => Aktion.Invert,
+            Werkzeug.Accept => Aktion.Accept,
             _ => null,
         };
     }
@@ -1402,8 +1402,8 @@ public sealed class CaptureWindow : Window
         var brush = new SolidColorBrush(drawColor);
         FrameworkElement? preview = currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.Arrow or Zwischenablage.Foto.Werkzeug.ArrowThick => CreateLinePreview(brush, strokeWidth / dpiScale),
-            Zwischenablage.Foto.Werkzeug.TextTool => new TextBlock
+            Werkzeug.Redo or Werkzeug.Pin => CreateLinePreview(brush, strokeWidth / dpiScale),
+            Werkzeug.Text => new TextBlock
             {
                 Text = "Aa",
                 FontSize = Math.Min(textSize / dpiScale, 60),
@@ -1411,8 +1411,8 @@ public sealed class CaptureWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
-            Zwischenablage.Foto.Werkzeug.Eraser => CreateLinePreview(new SolidColorBrush(System.Windows.Media.Color.FromArgb(110, drawColor.R, drawColor.G, drawColor.B)), markerSize * 3 / dpiScale),
-            Zwischenablage.Foto.Werkzeug.Brush or Zwischenablage.Foto.Werkzeug.EllipseThick or Zwischenablage.Foto.Werkzeug.TextToolThick => null,
+            Werkzeug.Highlighter => CreateLinePreview(new SolidColorBrush(System.Windows.Media.Color.FromArgb(110, drawColor.R, drawColor.G, drawColor.B)), markerSize * 3 / dpiScale),
+            Werkzeug.FilledRectangle or Werkzeug.Pixelate or Werkzeug.Counter => null,
             _ => CreateLinePreview(brush, strokeWidth / dpiScale),
         };
 
@@ -1448,11 +1448,11 @@ public sealed class CaptureWindow : Window
     {
         return currentTool switch
         {
-            Zwischenablage.Foto.Werkzeug.TextTool => Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize }),
-            Zwischenablage.Foto.Werkzeug.Eraser => Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize }),
-            Zwischenablage.Foto.Werkzeug.TextToolThick => Localizer.TranslateFormat("Größe {0}", new object[] { counterSize }),
-            Zwischenablage.Foto.Werkzeug.EllipseThick => Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize }),
-            Zwischenablage.Foto.Werkzeug.Brush => Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius }),
+            Werkzeug.Text => Localizer.TranslateFormat("Schriftgröße {0}", new object[] { textSize }),
+            Werkzeug.Highlighter => Localizer.TranslateFormat("Markerbreite {0}", new object[] { markerSize }),
+            Werkzeug.Counter => Localizer.TranslateFormat("Größe {0}", new object[] { counterSize }),
+            Werkzeug.Pixelate => Localizer.TranslateFormat("Pixelgröße {0}", new object[] { pixelSize }),
+            Werkzeug.FilledRectangle => Localizer.TranslateFormat("Eckenradius {0}", new object[] { cornerRadius }),
             _ => Localizer.TranslateFormat("Strichstärke {0}", new object[] { strokeWidth }),
         };
     }
@@ -1499,18 +1499,18 @@ public sealed class CaptureWindow : Window
         return converted;
     }
 
-    private static bool IsToolAvailable(Zwischenablage.Foto.Werkzeug tool)
+    private static bool IsToolAvailable(Werkzeug tool)
     {
         if (License.Plus)
             return true;
 
-        if (tool == Zwischenablage.Foto.Werkzeug.EraserThick || tool is Zwischenablage.Foto.Werkzeug.Rectangle or Zwischenablage.Foto.Werkzeug.RectangleThick or Zwischenablage.Foto.Werkzeug.Ellipse)
+        if (tool == Werkzeug.MoveSelection || tool is Werkzeug.Save or Werkzeug.Close or Werkzeug.OpenWith)
             return true;
 
         return false;
     }
 
-    private void RunCommand(Zwischenablage.Foto.Werkzeug tool)
+    private void RunCommand(Werkzeug tool)
     {
         if (!IsToolAvailable(tool))
         {
@@ -1520,19 +1520,19 @@ public sealed class CaptureWindow : Window
 
         switch (tool)
         {
-            case Zwischenablage.Foto.Werkzeug.Line:
+            case Werkzeug.Undo:
                 if (textInput is not null) CommitTextInput(true);
                 else if (annotations.Count > 0) { redoStack.Push(annotations[annotations.Count - 1]); annotations.RemoveAt(annotations.Count - 1); }
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.Arrow:
+            case Werkzeug.Redo:
                 if (redoStack.Count > 0) annotations.Add(redoStack.Pop());
                 break;
 
-            case Zwischenablage.Foto.Werkzeug.BlurTool: ChangeSize(1); break;
-            case Zwischenablage.Foto.Werkzeug.BlurToolThick: ChangeSize(-1); break;
+            case Werkzeug.Thicker: ChangeSize(1); break;
+            case Werkzeug.Thinner: ChangeSize(-1); break;
 
-            case Zwischenablage.Foto.Werkzeug.RectangleThick: Cancel(); return;
+            case Werkzeug.Close: Cancel(); return;
 
             default:
                 if (selection is null)
@@ -1548,30 +1548,30 @@ public sealed class CaptureWindow : Window
 
                 switch (tool)
                 {
-                    case Zwischenablage.Foto.Werkzeug.LineThick:
+                    case Werkzeug.Copy:
                         Close();
                         app.CopyImageToClipboard(result, options);
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.Rectangle:
+                    case Werkzeug.Save:
                         hiddenForSave = true;
                         Hide();
                         app.SaveImageToFile(result, options, !options.OrdnerFest);
                         Close();
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.Ellipse:
+                    case Werkzeug.OpenWith:
                         Close();
                         app.OpenScreenshotInViewer(result);
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.ArrowThick:
+                    case Werkzeug.Pin:
                         Rect pinned = selection.Value;
                         Close();
                         new PinnedImageWindow(result, (int)pinned.X + bounds.X, (int)pinned.Y + bounds.Y, accentBrush, options.AnheftenGlatt).Show();
                         break;
 
-                    case Zwischenablage.Foto.Werkzeug.PixelateThick:
+                    case Werkzeug.Accept:
                         Close();
                         app.CopyImageToClipboard(result, options);
                         break;
