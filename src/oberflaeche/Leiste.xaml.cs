@@ -290,22 +290,22 @@ public partial class Leiste : Window
         timer.Start();
     }
 
-    private bool Waagrecht => _position is Position.Secondary or Position.SecondaryAlternate;
+    private bool Waagrecht => _position is Position.Top or Position.Bottom;
 
     private void LayoutFuerPosition(Position position)
     {
         if (position == _position) return;
         _position = position;
-        bool waagrecht = position is Position.Secondary or Position.SecondaryAlternate;
+        bool waagrecht = position is Position.Top or Position.Bottom;
         entryListBox.ItemTemplate = (DataTemplate)Resources[waagrecht ? "KarteVorlage" : "ZeileVorlage"];
         entryListBox.ItemsPanel = (ItemsPanelTemplate)Resources[waagrecht ? "WaagrechtPanel" : "SenkrechtPanel"];
         ScrollViewer.SetHorizontalScrollBarVisibility(entryListBox, waagrecht ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled);
         ScrollViewer.SetVerticalScrollBarVisibility(entryListBox, waagrecht ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto);
         actionPopup.Placement = position switch
         {
-            Position.PrimaryAlternate => PlacementMode.Right,
-            Position.Secondary => PlacementMode.Bottom,
-            Position.SecondaryAlternate => PlacementMode.Top,
+            Position.Left => PlacementMode.Right,
+            Position.Top => PlacementMode.Bottom,
+            Position.Bottom => PlacementMode.Top,
             _ => PlacementMode.Left,
         };
     }
@@ -324,35 +324,35 @@ public partial class Leiste : Window
         int laengeSenkrecht = einstellungen.LaengeSenkrecht;
         int breiteWaagrecht = laengeWaagrecht > 0 ? Math.Min(laengeWaagrecht, flaeche.Width) : flaeche.Width;
         int hoeheSenkrecht = laengeSenkrecht > 0 ? Math.Min(laengeSenkrecht, flaeche.Height) : flaeche.Height;
-        if (position is Position.Primary or Position.PrimaryAlternate)
+        if (position is Position.Right or Position.Left)
         {
             hoehe = hoeheSenkrecht;
             oben = flaeche.Top + (flaeche.Height - hoeheSenkrecht) / 2;
         }
         switch (position)
         {
-            case Position.PrimaryAlternate:
+            case Position.Left:
                 links = flaeche.Left;
                 break;
-            case Position.Secondary:
+            case Position.Top:
                 breite = breiteWaagrecht;
                 hoehe = (int)(250 * faktor);
                 links = flaeche.Left + (flaeche.Width - breiteWaagrecht) / 2;
                 oben = flaeche.Top;
                 break;
-            case Position.SecondaryAlternate:
+            case Position.Bottom:
                 breite = breiteWaagrecht;
                 hoehe = (int)(250 * faktor);
                 links = flaeche.Left + (flaeche.Width - breiteWaagrecht) / 2;
                 oben = flaeche.Bottom - hoehe;
                 break;
-            case Position.Tertiary:
+            case Position.Mouse:
                 breite = Math.Min(einstellungen.FreiBreite > 0 ? einstellungen.FreiBreite : breite, flaeche.Width);
                 hoehe = Math.Min(einstellungen.FreiHoehe > 0 ? einstellungen.FreiHoehe : (int)(620 * faktor), flaeche.Height);
                 links = Math.Clamp(maus.X + (int)(12 * faktor), flaeche.Left, flaeche.Right - breite);
                 oben = Math.Clamp(maus.Y - (int)(40 * faktor), flaeche.Top, flaeche.Bottom - hoehe);
                 break;
-            case Position.TertiaryAlternate:
+            case Position.Fixed:
                 breite = Math.Min(einstellungen.FreiBreite > 0 ? einstellungen.FreiBreite : breite, flaeche.Width);
                 hoehe = Math.Min(einstellungen.FreiHoehe > 0 ? einstellungen.FreiHoehe : (int)(620 * faktor), flaeche.Height);
                 if (einstellungen.FestX != int.MinValue)
@@ -370,7 +370,7 @@ public partial class Leiste : Window
                 break;
         }
         GriffeZeigen(position);
-        if (position is Position.Tertiary or Position.TertiaryAlternate)
+        if (position is Position.Mouse or Position.Fixed)
         {
             actionPopup.Placement = links + breite / 2 > flaeche.Left + flaeche.Width / 2 ? PlacementMode.Left : PlacementMode.Right;
         }
@@ -443,8 +443,8 @@ public partial class Leiste : Window
         {
             bool sichtbar = position switch
             {
-                Position.Primary or Position.PrimaryAlternate => kante is ResizeEdge.Top or ResizeEdge.Bottom,
-                Position.Secondary or Position.SecondaryAlternate => kante is ResizeEdge.Left or ResizeEdge.Right,
+                Position.Right or Position.Left => kante is ResizeEdge.Top or ResizeEdge.Bottom,
+                Position.Top or Position.Bottom => kante is ResizeEdge.Left or ResizeEdge.Right,
                 _ => kante is ResizeEdge.Right or ResizeEdge.Bottom,
             };
             griff.Visibility = sichtbar ? Visibility.Visible : Visibility.Collapsed;
@@ -462,7 +462,7 @@ public partial class Leiste : Window
         int oben = _ziehRechteck.Top;
         int breite = _ziehRechteck.Right - _ziehRechteck.Left;
         int hoehe = _ziehRechteck.Bottom - _ziehRechteck.Top;
-        if (_position is Position.Primary or Position.PrimaryAlternate)
+        if (_position is Position.Right or Position.Left)
         {
             hoehe = Math.Clamp(hoehe + 2 * (kante == ResizeEdge.Bottom ? dy : -dy), Math.Min(300, flaeche.Height), flaeche.Height);
             oben = flaeche.Top + (flaeche.Height - hoehe) / 2;
@@ -471,7 +471,7 @@ public partial class Leiste : Window
                 einstellungen.LaengeSenkrecht = hoehe >= flaeche.Height ? 0 : hoehe;
             }
         }
-        else if (_position is Position.Secondary or Position.SecondaryAlternate)
+        else if (_position is Position.Top or Position.Bottom)
         {
             breite = Math.Clamp(breite + 2 * (kante == ResizeEdge.Right ? dx : -dx), Math.Min(600, flaeche.Width), flaeche.Width);
             links = flaeche.Left + (flaeche.Width - breite) / 2;
@@ -503,7 +503,7 @@ public partial class Leiste : Window
 
     private void FestePositionMerken()
     {
-        if (_setztPosition || !IsVisible || _position != Position.TertiaryAlternate || _app.Einstellungen == null) return;
+        if (_setztPosition || !IsVisible || _position != Position.Fixed || _app.Einstellungen == null) return;
         if (!GetWindowRect(new WindowInteropHelper(this).Handle, out var rechteck)) return;
         _app.Einstellungen.FestX = rechteck.Left;
         _app.Einstellungen.FestY = rechteck.Top;
@@ -864,7 +864,7 @@ public partial class Leiste : Window
 
     private void TitelMausRunter(object? sender, MouseButtonEventArgs e)
     {
-        if (ReferenceEquals(e.OriginalSource, titleBar) && _position is Position.Tertiary or Position.TertiaryAlternate)
+        if (ReferenceEquals(e.OriginalSource, titleBar) && _position is Position.Mouse or Position.Fixed)
         {
             DragMove();
         }

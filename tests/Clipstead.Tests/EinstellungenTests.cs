@@ -16,13 +16,13 @@ public class EinstellungenTests
         Assert.Equal(("immer", 30, false, 14), (einstellungen.HalteModus, einstellungen.HalteWert, einstellungen.BilderLoeschen, einstellungen.BilderTage));
         Assert.Equal((int.MinValue, 2000, 0, true, true, 0), (einstellungen.FestX, einstellungen.LaengeWaagrecht, einstellungen.LaengeSenkrecht,
             einstellungen.Ton, einstellungen.SperreMitWindows, einstellungen.SperreMinuten));
-        Assert.Equal(Position.Primary, einstellungen.Position);
+        Assert.Equal(Position.Right, einstellungen.Position);
 
         var alt = new Dictionary<string, Position>
         {
-            ["Rechts"] = Position.Primary, ["Links"] = Position.PrimaryAlternate, ["Oben"] = Position.Secondary,
-            ["Unten"] = Position.SecondaryAlternate, ["Maus"] = Position.Tertiary, ["Fest"] = Position.TertiaryAlternate,
-            ["99"] = Position.Primary,
+            ["Rechts"] = Position.Right, ["Links"] = Position.Left, ["Oben"] = Position.Top,
+            ["Unten"] = Position.Bottom, ["Maus"] = Position.Mouse, ["Fest"] = Position.Fixed,
+            ["99"] = Position.Right,
         };
         foreach (var (wort, position) in alt)
         {
@@ -30,9 +30,9 @@ public class EinstellungenTests
             Assert.Equal(position, einstellungen.Position);
         }
 
-        einstellungen.Position = Position.Tertiary;
+        einstellungen.Position = Position.Mouse;
         Assert.Equal("4", tresor.GetSetting("position"));
-        Assert.Equal(Position.Tertiary, einstellungen.Position);
+        Assert.Equal(Position.Mouse, einstellungen.Position);
     }
 
     [Fact]

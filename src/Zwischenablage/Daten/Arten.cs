@@ -20,12 +20,12 @@ public enum Filter
 /// <summary>Wo die Leiste erscheint: am rechten, linken, oberen oder unteren Rand, am Mauszeiger oder an fester Stelle.</summary>
 public enum Position
 {
-    Primary,
-    PrimaryAlternate,
-    Secondary,
-    SecondaryAlternate,
-    Tertiary,
-    TertiaryAlternate,
+    Right,
+    Left,
+    Top,
+    Bottom,
+    Mouse,
+    Fixed,
 }
 
 /// <summary>Der Verlauf ist gerade woanders geöffnet (anderer PC, anderes Konto, zweites Clipstead).</summary>

@@ -60,13 +60,13 @@ public sealed class Settings2
             }
             return Wert switch
             {
-                "Rechts" => Position.Primary,
-                "Links" => Position.PrimaryAlternate,
-                "Oben" => Position.Secondary,
-                "Unten" => Position.SecondaryAlternate,
-                "Maus" => Position.Tertiary,
-                "Fest" => Position.TertiaryAlternate,
-                _ => Position.Primary,
+                "Rechts" => Position.Right,
+                "Links" => Position.Left,
+                "Oben" => Position.Top,
+                "Unten" => Position.Bottom,
+                "Maus" => Position.Mouse,
+                "Fest" => Position.Fixed,
+                _ => Position.Right,
             };
         }
         set => Tabelle.SetSetting("position", ((int)value).ToString(
