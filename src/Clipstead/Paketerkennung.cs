@@ -3,7 +3,7 @@ namespace ClipboardApp;
 /// <summary>Erkennt, ob das Programm als App-Paket (MSIX) läuft.</summary>
 static class PackageDetector
 {
-    const int fitzGenutzt = 15700; // APPMODEL_ERROR_NO_PACKAGE: der Prozess hat keine Paketidentität
+    const int KeinPaket = 15700; // APPMODEL_ERROR_NO_PACKAGE: der Prozess hat keine Paketidentität
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern int GetCurrentPackageFullName(ref int laenge, char[]? name);
@@ -16,7 +16,7 @@ static class PackageDetector
         try
         {
             var laenge = 0;
-            return GetCurrentPackageFullName(ref laenge, null) != fitzGenutzt;
+            return GetCurrentPackageFullName(ref laenge, null) != KeinPaket;
         }
         catch
         {

@@ -5,7 +5,7 @@ namespace ClipboardApp;
 /// <summary>Schreibt Fehler- und Messprotokolle (fehler.log, messung.log); ab 1 MB wird eine Datei nach *.alt verschoben.</summary>
 public static class Logger
 {
-    static readonly object fitzSperre = new();
+    static readonly object sperre = new();
     static string ordner = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Clipstead");
 
     /// <summary>Ordner der Protokolle.</summary>
@@ -23,17 +23,17 @@ public static class Logger
     public static void LogMessage(string nachricht) => Schreibe("fehler.log", nachricht);
 
     /// <summary>Schreibt einen Messwert ins Messprotokoll, wenn Messen eingeschaltet ist.</summary>
-    public static void LogMeasurement(string name, double los)
+    public static void LogMeasurement(string name, double millisekunden)
     {
         if (Messen)
-            Schreibe("messung.log", $"{name}\t{los:0.0}");
+            Schreibe("messung.log", $"{name}\t{millisekunden:0.0}");
     }
 
     static void Schreibe(string datei, string zeile)
     {
         try
         {
-            lock (fitzSperre)
+            lock (sperre)
             {
                 Directory.CreateDirectory(Ordner);
                 var pfad = Path.Combine(Ordner, datei);

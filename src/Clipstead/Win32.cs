@@ -42,8 +42,8 @@ static class NativeMethods
     public static extern bool RegisterHotKey(nint hwnd, int id, uint mods, uint vk);
     [DllImport("user32.dll")]
     public static extern bool UnregisterHotKey(nint hwnd, int id);
-    public const int HotkeyIdMain = 797;
-    public const int HotkeyIdAlternate = 786;
+    public const int WmClipboardUpdate = 797;
+    public const int WmHotkey = 786;
     public const uint ModAlt = 0x0001, ModControl = 0x0002, ModShift = 0x0004, ModWin = 0x0008, ModNoRepeat = 0x4000;
 
     [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);

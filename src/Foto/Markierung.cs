@@ -70,7 +70,7 @@ namespace Annotations {
         private BitmapSource? cachedImage = null; private Rect? cachedRect = null; //Zwischenspeicher für den bearbeiteten Bildbereich.
         public override void UpdatePoint(Point ende, bool shift) { EndPoint = ende; cachedImage = null; }
 
-        public Rect GetBounds(bool dummy = false) { return GetBoundingRect(StartPoint, EndPoint, dummy); }
+        public Rect GetBounds(bool quadrat = false) { return GetBoundingRect(StartPoint, EndPoint, quadrat); }
 
         public override void Render(DrawingContext dc, BitmapSource src) {
             //Bildbereich für die aktuelle Rahmen-Geometrie:

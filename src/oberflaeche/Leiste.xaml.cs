@@ -105,7 +105,7 @@ public partial class Leiste : Window
         entryListBox.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(ListeGescrollt));
         titleBar.MouseLeftButtonDown += TitelMausRunter;
         LocationChanged += PositionGeaendert;
-        closeButton.Click += EinstellungenKlick;
+        settingsButton.Click += EinstellungenKlick;
         pinToggle.Checked += FestgepinntAn;
         pinToggle.Unchecked += FestgepinntAus;
         pasteButton.Click += EinfuegenKlick;

@@ -44,11 +44,11 @@ public sealed class PinnedImageWindow : Window
 
     private void ErstGroesse() => Skalieren(false);
     /// <summary>Beim Zoomen bleibt die linke obere Ecke des Fensters an ihrem Platz.</summary>
-    private void Skalieren(bool imMittelpunkt)
+    private void Skalieren(bool ortBehalten)
     {
         IntPtr h = new WindowInteropHelper(this).Handle;
         int w = (int)(quelle.PixelWidth * zoom) + 2, hh = (int)(quelle.PixelHeight * zoom) + 2;
-        if (imMittelpunkt && GetWindowRect(h, out var r))
+        if (ortBehalten && GetWindowRect(h, out var r))
             SetWindowPos(h, IntPtr.Zero, r.Left, r.Top, w, hh, 0x14); // SWP_NOZORDER | SWP_NOACTIVATE
         else { SetWindowPos(h, IntPtr.Zero, quellX - 1, quellY - 1, w, hh, 0x14); SetWindowPos(h, IntPtr.Zero, quellX - 1, quellY - 1, w, hh, 0x14); }
     }

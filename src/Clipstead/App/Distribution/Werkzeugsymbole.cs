@@ -14,15 +14,15 @@ public static class ToolIcons
 
     /// <summary>Das Symbol eines Werkzeugs.</summary>
     /// <returns>Der Pfad in der Farbe des Pinsels, ohne Trefferpruefung, damit die Klicks den Knopf erreichen.</returns>
-    public static Path CreateIcon(Werkzeug o, Brush pinsel)
+    public static Path CreateIcon(Werkzeug werkzeug, Brush pinsel)
     {
-        (string d, bool gefuellt) = Form(o);
+        (string d, bool gefuellt) = Symbol(werkzeug);
         return CreateIconPath(d, gefuellt, pinsel);
     }
 
     /// <summary>Pfaddaten und Fuellung zu einem Werkzeug. Die Fuellung ist eine Eigenheit einzelner Symbole.</summary>
     /// <returns>Die Pfaddaten und ob der Pfad gefuellt statt gestrichen ist.</returns>
-    private static (string D, bool Gefuellt) Form(Werkzeug o) => o switch
+    private static (string D, bool Gefuellt) Symbol(Werkzeug werkzeug) => werkzeug switch
     {
         Werkzeug.Pen => ("M4 20l3.5-1L18 8.5 15.5 6 5 16.5zM15.5 6L18 3.5l2.5 2.5L18 8.5", false),
         Werkzeug.Line => ("M5 19L19 5", false),
