@@ -21,25 +21,25 @@ namespace App.Distribution;
 public sealed class ClipboardMonitor : IDisposable
 {
     /// <summary>Die groesste erfasste Textlaenge in Zeichen.</summary>
-    private const int GroenzeErfassung = 20_000_000;
+    private const int GrenzeErfassung = 20_000_000;
 
     /// <summary>Die Fenstermeldung WM_CLIPBOARDUPDATE.</summary>
     private const int Ablagemeldung = 0x031D;
 
     /// <summary>Die Standardformate CF_DIB, CF_UNICODETEXT und CF_HDROP.</summary>
-    private const uint Bildstufe = 8, Unicode = 13, Dateistufe = 15;
+    private const uint FormatBild = 8, FormatText = 13, FormatDateien = 15;
 
     /// <summary>GMEM_MOVEABLE fuer GlobalAlloc.</summary>
     private const uint Beweglich = 2;
 
     /// <summary>Die Kopfgroessen von BITMAPINFOHEADER und DROPFILES.</summary>
-    private const int Kamingroesse = 40, Dateigrundgroesse = 20;
+    private const int Bildkopfgroesse = 40, Dateigrundgroesse = 20;
 
     /// <summary>Die unsichtbare Empfangs- und Rufstation fuer die Ablagemeldung.</summary>
-    private readonly HwndSource _nebenschale;
+    private readonly HwndSource _fenster;
 
     /// <summary>Die registrierten Formate zum Ausschluss und fuer PNG.</summary>
-    private readonly uint _eigen, _herkunft, _ziehart, _rahmen;
+    private readonly uint _ausgeschlossen, _ignorieren, _verlaufErlaubt, _png;
 
     /// <summary>Die Sequenznummer nach unserer letzten eigenen Belegung, damit sie nicht erneut erfasst wird.</summary>
     private uint _belegung;
@@ -54,23 +54,23 @@ public sealed class ClipboardMonitor : IDisposable
     public bool Pausiert { get; set; }
 
     public ClipboardMonitor() {
-        _nebenschale = new HwndSource(new HwndSourceParameters("ZwischenablageHorcher") { ParentWindow = new nint(-3) });
-        _nebenschale.AddHook(Rufe);
-        _eigen = NativeMethods.RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing");
-        _herkunft = NativeMethods.RegisterClipboardFormat("Clipboard Viewer Ignore");
-        _ziehart = NativeMethods.RegisterClipboardFormat("CanIncludeInClipboardHistory");
-        _rahmen = NativeMethods.RegisterClipboardFormat("PNG");
-        NativeMethods.AddClipboardFormatListener(_nebenschale.Handle);
+        _fenster = new HwndSource(new HwndSourceParameters("ZwischenablageHorcher") { ParentWindow = new nint(-3) });
+        _fenster.AddHook(Rufe);
+        _ausgeschlossen = NativeMethods.RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing");
+        _ignorieren = NativeMethods.RegisterClipboardFormat("Clipboard Viewer Ignore");
+        _verlaufErlaubt = NativeMethods.RegisterClipboardFormat("CanIncludeInClipboardHistory");
+        _png = NativeMethods.RegisterClipboardFormat("PNG");
+        NativeMethods.AddClipboardFormatListener(_fenster.Handle);
     }
 
     /// <summary>Trennt die Ablagemeldung ab.</summary>
     public void Dispose() {
-        NativeMethods.RemoveClipboardFormatListener(_nebenschale.Handle);
-        _nebenschale.Dispose();
+        NativeMethods.RemoveClipboardFormatListener(_fenster.Handle);
+        _fenster.Dispose();
     }
 
     /// <summary>Empfaengt die Meldung ueber eine geaenderte Zwischenablage und stoesst das Erfassen an, wenn die Aenderung nicht von uns kommt.</summary>
-    private nint Rufe(nint h, int nachricht, nint wir, nint zweiter, ref bool erledigt) {
+    private nint Rufe(nint h, int nachricht, nint wparam, nint lparam, ref bool erledigt) {
         if (nachricht != Ablagemeldung) {
             return nint.Zero;
         }
@@ -83,18 +83,18 @@ public sealed class ClipboardMonitor : IDisposable
 
     /// <summary>Prueft, ob der Inhalt von der Erfassung ausgeschlossen ist.</summary>
     /// <returns>true, wenn der Inhalt nicht erfasst werden soll.</returns>
-    private bool Eigenes() {
-        if (NativeMethods.IsClipboardFormatAvailable(_eigen) || NativeMethods.IsClipboardFormatAvailable(_herkunft)) {
+    private bool Ausgeschlossen() {
+        if (NativeMethods.IsClipboardFormatAvailable(_ausgeschlossen) || NativeMethods.IsClipboardFormatAvailable(_ignorieren)) {
             return true;
         }
-        if (!NativeMethods.IsClipboardFormatAvailable(_ziehart)) {
+        if (!NativeMethods.IsClipboardFormatAvailable(_verlaufErlaubt)) {
             return false;
         }
         if (!NativeMethods.OpenClipboard(nint.Zero)) {
             return true;
         }
         try {
-            nint daten = NativeMethods.GetClipboardData(_ziehart);
+            nint daten = NativeMethods.GetClipboardData(_verlaufErlaubt);
             nint zeiger = NativeMethods.GlobalLock(daten);
             if (zeiger == nint.Zero) {
                 return false;
@@ -111,7 +111,7 @@ public sealed class ClipboardMonitor : IDisposable
 
     /// <summary>Der Name des Programms, das die Zwischenablage belegt hat, sonst des Vordergrundfensters.</summary>
     /// <returns>Die Dateibeschreibung oder der Prozessname, leer, wenn er nicht zu ermitteln ist.</returns>
-    private static string Feldfenster() {
+    private static string Quellprogramm() {
         nint fenster = NativeMethods.GetClipboardOwner();
         if (fenster == nint.Zero) {
             fenster = NativeMethods.GetForegroundWindow();
@@ -129,18 +129,18 @@ public sealed class ClipboardMonitor : IDisposable
 
     /// <summary>Erfasst den aktuellen Inhalt der Zwischenablage, mit einigen Versuchen, solange sie belegt ist.</summary>
     private void Erfassen() {
-        EncryptedHistoryDb? spur = Tresor();
-        if (spur == null || !spur.Offen) {
+        EncryptedHistoryDb? tresor = Tresor();
+        if (tresor == null || !tresor.Offen) {
             if (HistoryStore.Voll) {
                 return;
             }
         }
-        string quelle = Feldfenster();
+        string quelle = Quellprogramm();
         DateTime seit = DateTime.Now;
         for (int v = 0; ; v++) {
             try {
                 // Ausgeschlossene Inhalte nicht erfassen.
-                if (Eigenes()) {
+                if (Ausgeschlossen()) {
                     return;
                 }
                 Landen(Clipboard.GetDataObject(), quelle, seit);
@@ -189,7 +189,7 @@ public sealed class ClipboardMonitor : IDisposable
             }, seit);
             return;
         }
-        if (string.IsNullOrEmpty(text) || text.Length > GroenzeErfassung || string.IsNullOrWhiteSpace(text)) {
+        if (string.IsNullOrEmpty(text) || text.Length > GrenzeErfassung || string.IsNullOrWhiteSpace(text)) {
             return;
         }
         string? html = o.GetDataPresent(DataFormats.Html) ? o.GetData(DataFormats.Html) as string : null;
@@ -206,37 +206,37 @@ public sealed class ClipboardMonitor : IDisposable
                 int breite = 0;
                 int hoehe = 0;
                 if (bildArbeit != null) {
-                    (ClipboardPayload z, byte[] rahmen, int b, int h) = bildArbeit();
+                    (ClipboardPayload z, byte[] miniatur, int b, int h) = bildArbeit();
                     inhalt = z;
-                    miniaturBytes = rahmen;
+                    miniaturBytes = miniatur;
                     breite = b;
                     hoehe = h;
                 }
                 // Ohne offene Datenbank in den Vorrat.
-                EncryptedHistoryDb? spur = Tresor();
-                if (spur == null || !spur.Offen) {
+                EncryptedHistoryDb? tresor = Tresor();
+                if (tresor == null || !tresor.Offen) {
                     HistoryStore.Add(new HistoryStore.HistoryEntry(inhalt!, art, quelle, miniaturBytes, breite, hoehe, seit));
                     return;
                 }
-                (long gespeichertId, bool wachTaste) = spur.InsertEntry(inhalt!, art, quelle, miniaturBytes, breite, hoehe, seit);
-                dispatcher.BeginInvoke(new Action(() => Gespeichert?.Invoke(gespeichertId, wachTaste)));
+                (long gespeichertId, bool neu) = tresor.InsertEntry(inhalt!, art, quelle, miniaturBytes, breite, hoehe, seit);
+                dispatcher.BeginInvoke(new Action(() => Gespeichert?.Invoke(gespeichertId, neu)));
             } catch (Exception f) {
                 Logger.LogError("Ablegen", f);
             }
         });
     }
 
-    /// <summary>Legt einen Inhalt in die Zwischenablage. vormerken legt nur Text ab; mit nachbeugen wird die eigene Belegung nicht gemerkt und danach wieder erfasst.</summary>
-    public void WriteToClipboard(ClipboardPayload o, bool vormerken, bool nachbeugen = false) {
-        // Text, bei vormerken auch die Pfade als Text.
+    /// <summary>Legt einen Inhalt in die Zwischenablage. alsText legt nur Text ab; mit inVerlauf wird die eigene Belegung nicht gemerkt und danach wieder erfasst.</summary>
+    public void WriteToClipboard(ClipboardPayload o, bool alsText, bool inVerlauf = false) {
+        // Text, bei alsText auch die Pfade als Text.
         List<(uint, byte[])> fassungen = [];
-        string? anzeige = o.Text ?? (vormerken && o.Dateien != null ? string.Join(Environment.NewLine, o.Dateien) : null);
+        string? anzeige = o.Text ?? (alsText && o.Dateien != null ? string.Join(Environment.NewLine, o.Dateien) : null);
         if (anzeige != null) {
-            fassungen.Add((Unicode, Encoding.Unicode.GetBytes(anzeige + "\0")));
+            fassungen.Add((FormatText, Encoding.Unicode.GetBytes(anzeige + "\0")));
         }
-        if (!vormerken) {
+        if (!alsText) {
             if (o.Dateien != null) {
-                fassungen.Add((Dateistufe, Ablagestueck(o.Dateien)));
+                fassungen.Add((FormatDateien, Ablagestueck(o.Dateien)));
             }
             if (o.Html != null) {
                 fassungen.Add((NativeMethods.RegisterClipboardFormat("HTML Format"), Encoding.UTF8.GetBytes(o.Html + "\0")));
@@ -247,14 +247,14 @@ public sealed class ClipboardMonitor : IDisposable
             if (o.Png != null) {
                 BitmapSource? a = ImageUtilities.DecodeImage(o.Png);
                 if (a != null) {
-                    fassungen.Add((Bildstufe, Ablagestueck(a)));
-                    fassungen.Add((_rahmen, o.Png));
+                    fassungen.Add((FormatBild, Ablagestueck(a)));
+                    fassungen.Add((_png, o.Png));
                 }
             }
         }
         // Die Zwischenablage oeffnen, notfalls nach kurzem Warten.
         bool belegt = false;
-        for (int v = 0; v < 20 && !(belegt = NativeMethods.OpenClipboard(_nebenschale.Handle)); v++) {
+        for (int v = 0; v < 20 && !(belegt = NativeMethods.OpenClipboard(_fenster.Handle)); v++) {
             Thread.Sleep(15);
         }
         if (!belegt) {
@@ -279,7 +279,7 @@ public sealed class ClipboardMonitor : IDisposable
             NativeMethods.CloseClipboard();
         }
         // Die eigene Belegung nicht erneut erfassen.
-        if (!nachbeugen) {
+        if (!inVerlauf) {
             _belegung = NativeMethods.GetClipboardSequenceNumber();
         }
     }
@@ -301,8 +301,8 @@ public sealed class ClipboardMonitor : IDisposable
     private static byte[] Ablagestueck(BitmapSource o) {
         FormatConvertedBitmap z = new FormatConvertedBitmap(o, System.Windows.Media.PixelFormats.Bgr32, null, 0);
         int breite = z.PixelWidth, hoehe = z.PixelHeight, zeile = breite * 4;
-        byte[] roh = new byte[Kamingroesse + zeile * hoehe];
-        BitConverter.GetBytes((uint)Kamingroesse).CopyTo(roh, 0);
+        byte[] roh = new byte[Bildkopfgroesse + zeile * hoehe];
+        BitConverter.GetBytes((uint)Bildkopfgroesse).CopyTo(roh, 0);
         BitConverter.GetBytes(breite).CopyTo(roh, 4);
         BitConverter.GetBytes(hoehe).CopyTo(roh, 8);
         BitConverter.GetBytes((ushort)1).CopyTo(roh, 12);
@@ -311,7 +311,7 @@ public sealed class ClipboardMonitor : IDisposable
         byte[] pixel = new byte[zeile * hoehe];
         z.CopyPixels(pixel, zeile, 0);
         for (int v = 0; v < hoehe; v++) {
-            Buffer.BlockCopy(pixel, v * zeile, roh, Kamingroesse + (hoehe - 1 - v) * zeile, zeile);
+            Buffer.BlockCopy(pixel, v * zeile, roh, Bildkopfgroesse + (hoehe - 1 - v) * zeile, zeile);
         }
         return roh;
     }
