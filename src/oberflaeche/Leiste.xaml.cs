@@ -741,14 +741,14 @@ public partial class Leiste : Window
         {
             ClosePanel();
         }
-        await HotkeyManager.ReleaseModifierKeysAsync(ziel);
+        await HotkeyManager.SendPasteAsync(ziel);
         if (Festgepinnt)
         {
             LoadEntries();
         }
     }
 
-    private void Abheften(Eintrag eintrag)
+    private void AnheftenUmschalten(Eintrag eintrag)
     {
         if (!LicenseManager.Plus)
         {
@@ -910,7 +910,7 @@ public partial class Leiste : Window
     {
         if (_unteres is { } eintrag)
         {
-            Abheften(eintrag);
+            AnheftenUmschalten(eintrag);
         }
     }
 

@@ -70,7 +70,7 @@ public sealed class HotkeyManager : IDisposable
     /// <summary>
     /// Holt das Zielfenster nach vorn, lässt gedrückte Zusatztasten los und sendet Strg+V.
     /// </summary>
-    public static async Task ReleaseModifierKeysAsync(nint zielfenster)
+    public static async Task SendPasteAsync(nint zielfenster)
     {
         if (zielfenster != IntPtr.Zero && NativeMethods.GetForegroundWindow() != zielfenster)
         {
