@@ -91,11 +91,11 @@ public sealed class CaptureOverlay : System.Windows.Window
         markerSize = p.MarkerGroesse;
         palette = p.GetPalette();
         accentBrush = new SolidColorBrush(Settings.ParseColor(p.UiFarbe) ?? Color.FromRgb(0x74, 0x00, 0x96));
-        ((System.Windows.Freezable)accentBrush).Freeze();
+        accentBrush.Freeze();
         contrastBrush = new SolidColorBrush(Settings.ParseColor(p.KontrastFarbe) ?? Color.FromRgb(0x27, 0x00, 0x32));
-        ((System.Windows.Freezable)contrastBrush).Freeze();
+        contrastBrush.Freeze();
         dimBrush = new SolidColorBrush(Color.FromArgb((byte)p.Deckkraft, 0, 0, 0));
-        ((System.Windows.Freezable)dimBrush).Freeze();
+        dimBrush.Freeze();
         foreach (Aktion aktion in Enum.GetValues(typeof(Aktion)))
         {
             if (Settings.ParseHotkey(p.GetShortcut(aktion)) is { } v) shortcuts[v] = aktion;

@@ -75,7 +75,7 @@ public string UiFarbe
     get
     {
         string text = Get("uiFarbe", "#3B6CF6");
-        if (!(text == "#740096"))
+        if (text != "#740096")
         {
             return text;
         }
@@ -92,7 +92,7 @@ public string KontrastFarbe
     get
     {
         string text = Get("kontrastFarbe", "#1A1E26");
-        if (!(text == "#270032"))
+        if (text != "#270032")
         {
             return text;
         }
@@ -621,7 +621,7 @@ public string FormatFileName(DateTime time)
             stringBuilder.Append(text[i]);
             continue;
         }
-        _ = text[++i];
+        i++;
         stringBuilder.Append(text[i] switch
         {
             'Y' => time.ToString("yyyy"),
@@ -737,8 +737,7 @@ public static string FormatHotkey(Key key, ModifierKeys modifiers)
 // Zeichen einer virtuellen Taste im aktuellen Tastaturlayout.
 private static string GetKeyCharacter(uint virtualKey, string fallback)
 {
-    uint num = MapVirtualKey(virtualKey, 2u);
-    char c = (char)(num & 0x7FFF);
+    char c = (char)(MapVirtualKey(virtualKey, 2u) & 0x7FFF);
     if (c >= ' ')
     {
         return c.ToString();

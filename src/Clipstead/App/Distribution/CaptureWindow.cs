@@ -104,8 +104,7 @@ public sealed class CaptureWindow : Window
         this.bounds = bounds;
         stopwatch = uhr;
 
-        System.Windows.Media.Color? color = Settings.ParseColor(options.Zeichenfarbe);
-        drawColor = color.HasValue ? color.GetValueOrDefault() : Colors.Red;
+        drawColor = Settings.ParseColor(options.Zeichenfarbe) ?? Colors.Red;
         strokeWidth = options.Staerke;
         textSize = options.Schriftgroesse;
         counterSize = options.ZaehlerGroesse;
@@ -113,19 +112,16 @@ public sealed class CaptureWindow : Window
         cornerRadius = options.Eckenradius;
         markerSize = options.MarkerGroesse;
         palette = options.GetPalette();
-        color = Settings.ParseColor(options.UiFarbe);
-        accentBrush = new SolidColorBrush(color.HasValue ? color.GetValueOrDefault() : System.Windows.Media.Color.FromRgb((byte)0x74, (byte)0x00, (byte)0x96));
+        accentBrush = new SolidColorBrush(Settings.ParseColor(options.UiFarbe) ?? System.Windows.Media.Color.FromRgb(0x74, 0x00, 0x96));
         accentBrush.Freeze();
-        color = Settings.ParseColor(options.KontrastFarbe);
-        contrastBrush = new SolidColorBrush(color.HasValue ? color.GetValueOrDefault() : System.Windows.Media.Color.FromRgb((byte)0x27, (byte)0x00, (byte)0x32));
+        contrastBrush = new SolidColorBrush(Settings.ParseColor(options.KontrastFarbe) ?? System.Windows.Media.Color.FromRgb(0x27, 0x00, 0x32));
         contrastBrush.Freeze();
-        dimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)options.Deckkraft, (byte)0, (byte)0, (byte)0));
+        dimBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)options.Deckkraft, 0, 0, 0));
         dimBrush.Freeze();
 
         foreach (Aktion action in Enum.GetValues(typeof(Aktion)))
         {
-            (Key, ModifierKeys)? keys = Settings.ParseHotkey(options.GetShortcut(action));
-            if (keys.HasValue) shortcuts[keys.GetValueOrDefault()] = action;
+            if (Settings.ParseHotkey(options.GetShortcut(action)) is { } keys) shortcuts[keys] = action;
         }
 
         WindowStyle = WindowStyle.None;
@@ -1115,7 +1111,7 @@ public sealed class CaptureWindow : Window
         template.VisualTree = border;
 
         var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        hover.Setters.Add(new Setter(Border.BorderBrushProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)0x4a, (byte)0x52, (byte)0x62)), "rand"));
+        hover.Setters.Add(new Setter(Border.BorderBrushProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x4a, 0x52, 0x62)), "rand"));
         template.Triggers.Add(hover);
 
         return template;
@@ -1299,7 +1295,7 @@ public sealed class CaptureWindow : Window
             Text = Settings.ToHex(drawColor),
             Margin = new Thickness(0, 4, 0, 12),
             Padding = new Thickness(6, 4, 6, 4),
-            Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)0x2d, (byte)0x30, (byte)0x38)),
+            Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x2d, 0x30, 0x38)),
             Foreground = Brushes.White,
             BorderThickness = new Thickness(0),
             CaretBrush = Brushes.White,
