@@ -125,10 +125,10 @@ public sealed class CaptureOverlay : System.Windows.Window
             Visibility = System.Windows.Visibility.Collapsed
         };
         SetWhiteForeground(sidebar);
-        var la = new Grid();
-        la.Children.Add(overlayCanvas);
-        la.Children.Add(controlLayer);
-        base.Content = la;
+        var raster = new Grid();
+        raster.Children.Add(overlayCanvas);
+        raster.Children.Add(controlLayer);
+        base.Content = raster;
         controlLayer.Children.Add(sidebar);
 
         hintTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(1200), System.Windows.Threading.DispatcherPriority.Normal, OnHintTimerTick, base.Dispatcher);
