@@ -184,5 +184,13 @@ public class TresorTests
         Assert.Equal(HistoryStore.Grenze, tresor.CountEntries());
         Assert.Equal(["Nr. 199", "Nr. 198"], Liste(tresor, anzahl: 2));
         Assert.Equal("Nr. 0", Liste(tresor, anzahl: 300)[^1]);
+
+        // Scheitert das Eintragen, wartet der Eintrag weiter.
+        HistoryStore.Add(new HistoryStore.HistoryEntry(new ClipboardPayload { Text = "Nach dem Sperren" }, ClipboardContentKind.Text, "Editor", null, 0, 0, Anfang.AddHours(1)));
+        tresor.Dispose();
+        Assert.Throws<InvalidOperationException>(() => HistoryStore.Nachtragen(tresor));
+        tresor.Unlock(Hilfe.Kennwort);
+        HistoryStore.Nachtragen(tresor);
+        Assert.Equal("Nach dem Sperren", Liste(tresor, anzahl: 1)[0]);
     }
 }

@@ -33,18 +33,18 @@ public static class HistoryStore
         }
     }
 
-    /// <summary>Trägt die wartenden Einträge in ihrer Reihenfolge in den offenen Verlauf ein.</summary>
+    /// <summary>Trägt die wartenden Einträge in ihrer Reihenfolge in den offenen Verlauf ein; ein Eintrag wartet, bis er eingetragen ist.</summary>
     public static void Nachtragen(EncryptedHistoryDb tresor)
     {
         HistoryEntry[] eintraege;
         lock (Wartend)
         {
             eintraege = [.. Wartend];
-            Wartend.Clear();
         }
         foreach (var e in eintraege)
         {
             tresor.InsertEntry(e.Inhalt, e.Art, e.Quelle, e.Miniatur, e.Breite, e.Hoehe, e.Zeit);
+            lock (Wartend) Wartend.Remove(e);
         }
     }
 }
